@@ -654,7 +654,7 @@ namespace Fishwarden
                 Btn(Extras.HasBlowback(_selected) ? "No blowback" : "Blow up", () => Extras.Blowback(target)),
                 Btn(Extras.IsButterfingers(_selected) ? "Steady hands" : "Butterfingers", () => Extras.Butterfingers(target)));
             Row(
-                Btn(Extras.IsSkunked(_selected) ? "Un-skunk" : "Skunk", () => Extras.Skunk(target)),
+                Btn(Extras.IsSkunked(_selected) ? "Un-skunk" : "Skunk", () => Extras.IsSkunked(_selected) ? Extras.Unskunk(target) : Extras.Skunk(target)),
                 Btn(Extras.InCooler(_selected) ? "Out of cooler" : "Cooler", () => Extras.Cool(target)),
                 Btn("Out to sea", () => Extras.Locker(target)));
 

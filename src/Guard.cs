@@ -203,9 +203,9 @@ internal static class Guard
         // While holding fire, anything short of certain is only logged.
         bool held = Safety.HoldFire && v.Confidence != Confidence.Certain;
         if (held) action = Action.Log;
-        // Only Allow lets the call through. Log, including the holding-fire downgrade above, still
-        // refuses it; it just never removes anyone.
-        bool block = action != Action.Allow;
+        // Block and Remove refuse the call unless the rule is on Enforcement/NotRefused. Log,
+        // including the holding-fire downgrade above, lets it through and only writes it down.
+        bool block = (action == Action.Block || action == Action.Remove) && Response.Blocks(v.Rule);
         Safety.Saw(Sender.KeyOf(conn), v.Confidence, v.Rule);
 
         var key = Sender.KeyOf(conn);

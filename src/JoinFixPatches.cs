@@ -35,8 +35,8 @@ internal static class JoinFixPatches
         private static bool Prefix(Player __instance)
         {
             // Set only by RunOriginal, so the reflective call below reaches the original body
-            // without being queued again.
-            if (_reentering) return true;
+            // without being queued again. With Fixes/FixBlackScreenOnJoin off the original runs.
+            if (_reentering || !Plugin.FixJoining.Value) return true;
 
             NetworkConnection owner;
             try { owner = __instance.Owner; }

@@ -650,7 +650,7 @@ namespace Fishwarden
                 Act(_wardenInner, "Blow up when they attack", "Next time they shoot or punch, it goes off in their hands.",
                     () => Extras.Blowback(p), Extras.HasBlowback(_selected));
                 Act(_wardenInner, "Worthless catches", "Everything they reel in sells for nothing.",
-                    () => Extras.Skunk(p), Extras.IsSkunked(_selected));
+                    () => Extras.IsSkunked(_selected) ? Extras.Unskunk(p) : Extras.Skunk(p), Extras.IsSkunked(_selected));
                 Act(_wardenInner, Extras.IsButterfingers(_selected) ? "Let them hold things" : "Butterfingers",
                     "They drop whatever they pick up, over and over. Useless to a cheat and very funny to watch.",
                     () => Extras.Butterfingers(p), Extras.IsButterfingers(_selected));
@@ -708,7 +708,7 @@ namespace Fishwarden
                         AutoTroll.Mode == AutoTroll.Trigger.ChosenRules ? 0 : (int)AutoTroll.Mode + 1);
                     AutoTroll.SetMode(next);
                     return "Troll mode arms itself: " + AutoTroll.Describe(next);
-                }, AutoTroll.Mode != AutoTroll.Trigger.Never);
+                }, AutoTroll.Mode != AutoTroll.Trigger.Off);
             // Only the settings of the mode in use get drawn.
             if (AutoTroll.Mode == AutoTroll.Trigger.AfterStrikes)
             {

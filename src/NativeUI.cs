@@ -211,7 +211,7 @@ namespace Fishwarden {
         }
 
         // A copy of the game's own menu button, sized to its row.
-        public static GameObject Button(Transform parent, string label, Action onClick, Vector2 size,
+        public static GameObject Button(Transform parent, string label, System.Action onClick, Vector2 size,
             Vector2 pos, string hint = null) {
             if (!Prepare()) return null;
             var go = UnityEngine.Object.Instantiate(_buttonTemplate, parent, false);
@@ -706,7 +706,7 @@ namespace Fishwarden {
             return Mathf.Abs(r.width * r.height);
         }
 
-        private static void Safely(Action a) {
+        private static void Safely(System.Action a) {
             try { a(); } catch (Exception e) { Plugin.Log.LogError("[NativeUI] click failed: " + e); }
         }
 
@@ -854,7 +854,7 @@ namespace Fishwarden {
         }
 
         // A row whose appearance says whether it is on - lit in the game's own accent tone, like the screen's active tabs.
-        public static GameObject Toggle(Transform parent, string label, bool on, Action onClick, float height = 0f) {
+        public static GameObject Toggle(Transform parent, string label, bool on, System.Action onClick, float height = 0f) {
             // Rows that are off get spaces where the tick would be, so their names sit roughly in
             // line with rows that are on.
             var go = Button(parent, (on ? "✓  " : "     ") + label, onClick, new Vector2(0, height), Vector2.zero);

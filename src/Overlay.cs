@@ -76,9 +76,9 @@ internal static class Overlay
             return;
         }
 
-        L(Policy.Spell(), Plugin.CurrentLevel == Level.Off ? Warn : Good);
-        // This depends on Level ordering: Keep and every level above it show the removal mode.
-        if (Plugin.CurrentLevel >= Level.Keep)
+        L(Policy.Spell(), Plugin.CurrentLevel == Level.Watch ? Warn : Good);
+        // This depends on Level ordering: Strict and every level above it show the removal mode.
+        if (Plugin.CurrentLevel >= Level.Strict)
             L(Plugin.AutoKick.Value ? "   removals happen immediately" : "   removals wait for you to approve", Dim);
         if (Rules.DisabledCount > 0)
             L("   not checking: " + string.Join(", ", Rules.Disabled), Dim);

@@ -201,11 +201,11 @@ namespace Fishwarden
                 switch (FamilyOf(rule))
                 {
                     // A gun. They can have their shot back.
-                    case Family.Guns:      return Extras.Blowback(p);
+                    case Family.Guns:      return Extras.HasBlowback(key) ? null : Extras.Blowback(p);
 
                     // Purge runs before Butterfingers. If Butterfingers then throws, the purge
                     // still stands and the catch returns null.
-                    case Family.Conjuring: Actions.Purge(p); return Extras.Butterfingers(p);
+                    case Family.Conjuring: Actions.Purge(p); return Extras.IsButterfingers(key) ? null : Extras.Butterfingers(p);
 
                     case Family.Travel:    return Extras.Locker(p);
 

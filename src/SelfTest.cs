@@ -95,18 +95,18 @@ namespace Fishwarden
         {
             // Hunches never act - at any Level.
             foreach (Level lv in Enum.GetValues(typeof(Level)))
-                Check($"hunches inert at {Policy.Name(lv)}", Policy.For(lv, Confidence.Contextual) == Action.Log,
+                Check($"hunches inert at {Policy.Name(lv)}", Policy.Table(lv, Confidence.Contextual) == Action.Log,
                     "a contextual finding would be acted on");
 
-            Check("Watch acts on nothing", Policy.For(Level.Watch, Confidence.Certain) == Action.Log,
+            Check("Watch acts on nothing", Policy.Table(Level.Watch, Confidence.Certain) == Action.Log,
                 "Watch would act on a proven finding");
-            Check("Block stops proven", Policy.For(Level.Block, Confidence.Certain) == Action.Block,
+            Check("Block stops proven", Policy.Table(Level.Block, Confidence.Certain) == Action.Block,
                 "Block does not stop a proven finding");
-            Check("Block removes nobody", Policy.For(Level.Block, Confidence.Certain) != Action.Remove,
+            Check("Block removes nobody", Policy.Table(Level.Block, Confidence.Certain) != Action.Remove,
                 "Block would remove somebody");
-            Check("Strict stops suspicion", Policy.For(Level.Strict, Confidence.Strong) != Action.Log,
+            Check("Strict stops suspicion", Policy.Table(Level.Strict, Confidence.Strong) != Action.Log,
                 "Strict ignores a strong finding");
-            Check("Lockdown removes on suspicion", Policy.For(Level.Lockdown, Confidence.Strong) == Action.Remove,
+            Check("Lockdown removes on suspicion", Policy.Table(Level.Lockdown, Confidence.Strong) == Action.Remove,
                 "Lockdown does not remove on a strong finding");
         }
 
