@@ -27,8 +27,24 @@ namespace UnityEngine
             set { _scaleFactor = value; }
         }
 
-        // Unity flushes pending layout and mesh rebuilds here; with no layout engine nothing is pending.
-        public static void ForceUpdateCanvases() { }
+        // Unity flushes pending rebuilds here. With no layout engine the one thing to bring up to date
+        // is what a screen-space root canvas drives: its own rect covering the screen.
+        public static void ForceUpdateCanvases()
+        {
+            foreach (var c in FindObjectsByType<Canvas>(FindObjectsInactive.Exclude)) if (c != null) c.FitScreen();
+        }
+
+        // A root canvas that is not in world space spans the screen as Unity sets it: centred on it,
+        // scaled by scaleFactor, sized to the screen in canvas units - so world corners are pixels.
+        internal void FitScreen()
+        {
+            if (renderMode == RenderMode.WorldSpace || !(transform is RectTransform rt) || rt.parent != null) return;
+            float s = scaleFactor > 0f ? scaleFactor : 1f;
+            rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 0.5f);
+            rt.sizeDelta = new Vector2(Screen.width / s, Screen.height / s);
+            rt.localScale = new Vector3(s, s, 1f);
+            rt.localPosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+        }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -231,6 +247,7 @@ namespace UnityEngine.UI
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; } = TextAnchor.UpperLeft;
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -289,6 +306,7 @@ namespace UnityEngine.UI
         {
             var canvas = GetComponent<Canvas>();
             if (canvas == null || !canvas.isActiveAndEnabled) return;
+            canvas.FitScreen();
             int depth = 0;
             Visit(transform, canvas, eventData.position, ref depth, resultAppendList);
         }
