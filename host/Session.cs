@@ -151,11 +151,13 @@ namespace Fishwarden.Host
             Show($"[host] {name} joined as connection {conn.ClientId}" + (late >= 0 ? " (Client object late)" : ""));
         }
 
-        // NAME's client sends another SpawnPlayer packet, with hat,outfit,accessory indexes.
+        // NAME's client sends another SpawnPlayer packet, with hat,outfit,accessory indexes
+        // (a NAME not yet joined: a new client whose first SpawnPlayer this is).
         void Spawn(string name, string skins)
         {
             var p = PlayerNamed(name);
             var s = skins.Split(',').Select(byte.Parse).ToArray();
+            if (!_conns.ContainsKey(name)) { _conns[name] = new NetworkConnection(_nextClientId++); World.AddClient(_conns[name]); }
             Net.Deliver(Server.Instance, "SpawnPlayer", Conn(name),
                 World.SpawnPacket(p != null ? p.SteamID : 0UL, name, p != null ? p.transform.position : Vector3.zero, s[0], s[1], s[2]));
             Frame();

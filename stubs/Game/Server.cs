@@ -596,6 +596,35 @@ public class Server : NetworkBehaviour
         if (p != null) p.Inventory.Slot = slot;
     }
 
+    // A client relaying where a physics item it simulates is; FishNet hands the logic the caller's connection.
+    [ServerRpc(RequireOwnership = false)]
+    public void UpdateItemPosRot(Item item, Vector3 position, Quaternion rotation)
+        => RpcReader___UpdateItemPosRot___43(Pack(item, position, rotation), Channel.Unreliable, Me);
+    [MethodImpl(NoInlining)]
+    private void RpcReader___UpdateItemPosRot___43(PooledReader r, Channel channel, NetworkConnection conn)
+        => RpcLogic___UpdateItemPosRot___43(r.Read<Item>(), r.Read<Vector3>(), r.Read<Quaternion>(), conn);
+    [MethodImpl(NoInlining)]
+    private void RpcLogic___UpdateItemPosRot___43(Item item, Vector3 position, Quaternion rotation, NetworkConnection conn)
+    {
+        if (item == null) return;
+        item.transform.position = position;
+        item.transform.rotation = rotation;
+    }
+
+    [ServerRpc(RequireOwnership = false)]
+    public void SellItem(Item item) => RpcReader___SellItem___44(Pack(item), Channel.Reliable, Me);
+    [MethodImpl(NoInlining)]
+    private void RpcReader___SellItem___44(PooledReader r, Channel channel, NetworkConnection conn)
+        => RpcLogic___SellItem___44(r.Read<Item>());
+    /// <summary>Sold: its worth (Cost x Multiplier) is paid into the lobby's money and the item is gone.</summary>
+    [MethodImpl(NoInlining)]
+    private void RpcLogic___SellItem___44(Item item)
+    {
+        if (item == null) return;
+        MoneyManager.Instance._money.Value = MoneyManager.Money + Mathf.RoundToInt(item.Cost * item.Multiplier);
+        item.DestroyItem(AuthoritativeDespawnType.Destroyed);
+    }
+
     // ================================================================ shared effects
 
     /// <summary>Damage as the game applies it: friendly fire off spares players from other players, one-shot kills.</summary>
