@@ -128,6 +128,8 @@ namespace Fishwarden.Host
                 case "island": OnlineIslandManager.TpToSpecificIsland(byte.Parse(a[0])); Frame(); Show("[host] the lobby travels to island " + a[0]); break;
                 case "config": SetConfig(a[0], string.Join(" ", a.Skip(1))); break;
                 case "show": ShowState(a.Count > 0 ? a[0] : null); break;
+                case "oneshot": ServerSettings.OneShotEnabled = a[0] == "on"; Frame(); Show("[host] one-shot " + (ServerSettings.OneShotEnabled ? "on" : "off")); break;
+                case "stand": { var item = ItemNamed(a[0]); new GameObject("Stand " + item.name).AddComponent<ItemPurchasable>().Stock(item); Frame(); Show("[host] a shop stand now sells " + item.name); break; }
                 default: Show("[host] unknown command: " + cmd); break;
             }
         }
@@ -145,7 +147,8 @@ namespace Fishwarden.Host
                 float after = late + 1 < opts.Count && float.TryParse(opts[late + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out var sec) ? sec : 0.2f;
                 _lateClients.Add((Time.realtimeSinceStartup + after, conn));
             }
-            var at = IslandManager.Spawns[OnlineIslandManager.CurIsland] + new Vector3(2f * _nextClientId, 0f, 0f);
+            // Side by side on the island's ground (it is 60 m across): a joiner past the edge would stand in the air.
+            var at = IslandManager.Spawns[OnlineIslandManager.CurIsland] + new Vector3(2f * (_nextClientId % 14), 0f, 2f * (_nextClientId / 14 % 14));
             Net.Deliver(Server.Instance, "SpawnPlayer", conn, World.SpawnPacket(steamId, name, at));
             Frame();
             Show($"[host] {name} joined as connection {conn.ClientId}" + (late >= 0 ? " (Client object late)" : ""));
@@ -272,10 +275,13 @@ namespace Fishwarden.Host
         {
             if (name == null)
             {
-                Show($"[world] money {MoneyManager.Money}, island {OnlineIslandManager.CurIsland}, players {string.Join(", ", PlayerManager.Players.Select(p => p == null ? "(destroyed)" : p.SteamName))}");
+                Show($"[world] money {MoneyManager.Money}, island {OnlineIslandManager.CurIsland}, players {string.Join(", ", PlayerManager.Players.Select(p => p == null ? "(destroyed)" : p.SteamName))}, " +
+                     $"projectiles {Server.Instance.Projectiles} (hits {Server.Instance.ProjectileHits})");
                 return;
             }
             var p = PlayerNamed(name);
+            var beast = p == null ? UnityEngine.Object.FindObjectsByType<Creature>(FindObjectsInactive.Exclude).FirstOrDefault(c => c.name == name) : null;
+            if (beast != null) { Show($"[world] {name}: health {beast.Health}{(beast.IsDead ? " (dead, killed by " + (beast.Killer != null ? beast.Killer.SteamName : "?") + ")" : "")}"); return; }
             if (p == null) { Show("[world] " + name + " is not in the lobby"); return; }
             var at = p.transform.position;
             var held = p.Holding.HeldItem;
