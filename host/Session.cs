@@ -88,7 +88,9 @@ namespace Fishwarden.Host
             var pause = new GameObject("Pause Holder", typeof(RectTransform));
             var main = new GameObject("Main Screen", typeof(RectTransform));
             main.transform.SetParent(pause.transform, false);
-            new GameObject("Title", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().text = "PAUSED";
+            var title = new GameObject("Title", typeof(RectTransform));
+            title.transform.SetParent(main.transform, false);
+            title.AddComponent<TextMeshProUGUI>().text = "PAUSED";
             pause.SetActive(false);
             UnityEngine.Object.FindAnyObjectByType<PauseManager>().Setup(pause, main);
             UnityEngine.Object.FindAnyObjectByType<LocalizationManager>().SetFont(ScriptableObject.CreateInstance<TMP_FontAsset>());

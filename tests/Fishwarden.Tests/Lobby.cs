@@ -29,6 +29,9 @@ namespace Fishwarden.Tests
         protected LobbyTest(Lobby lobby)
         {
             S = lobby.S;
+            // Nobody from an earlier test stays behind to be flagged in this one.
+            foreach (var name in PlayerManager.Players.Where(p => p != null && p != Player.LocalPlayer).Select(p => p.SteamName).ToList())
+                S.Run("leave " + name);
             S.Run("guest");
             S.Run("host");
             foreach (var line in Setup) S.Run(line);

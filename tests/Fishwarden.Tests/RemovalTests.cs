@@ -190,7 +190,7 @@ namespace Fishwarden.Tests
             var second = Host(root, "join Pat 76561190000777001", "wait 2.1", "show");
             Assert.Contains("[TrophyWall] 1 on the wall.", second);
             Assert.Contains("refused Pat on rejoin", second);
-            Assert.Contains("players Host\n", second + "\n");
+            Assert.Contains("players Host, projectiles", second);
         }
 
         // Runs the start program in a process of its own, commands on standard input.
