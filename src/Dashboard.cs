@@ -655,7 +655,7 @@ namespace Fishwarden
                 Btn(Extras.IsButterfingers(_selected) ? "Steady hands" : "Butterfingers", () => Extras.Butterfingers(target)));
             Row(
                 Btn(Extras.IsSkunked(_selected) ? "Un-skunk" : "Skunk", () => Extras.IsSkunked(_selected) ? Extras.Unskunk(target) : Extras.Skunk(target)),
-                Btn(Extras.InCooler(_selected) ? "Out of cooler" : "Cooler", () => Extras.Cool(target)),
+                Btn(Extras.InCooler(_selected) ? "Out of cooler" : "Cooler", () => Extras.InCooler(_selected) ? Extras.Uncool(target) : Extras.Cool(target)),
                 Btn("Out to sea", () => Extras.Locker(target)));
 
             Group("DECIDE");
