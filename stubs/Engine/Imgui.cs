@@ -11,19 +11,35 @@ namespace UnityEngine
         internal static List<string> LastFrame = new List<string>();
         static List<string> _current = new List<string>();
         internal static string PendingClick;
-        static bool _clicked;
+        // The host's slider move: the first slider drawn after a text reading PendingSlider takes PendingValue.
+        internal static string PendingSlider;
+        internal static float PendingValue;
+        static bool _clicked, _sliderNext, _slid;
 
-        internal static void BeginFrame() { _current = new List<string>(); _clicked = false; }
-        internal static bool EndFrame() { LastFrame = _current; PendingClick = null; return _clicked; }
-        internal static void Text(string s) { if (!string.IsNullOrEmpty(s)) _current.Add(s); }
+        internal static void BeginFrame() { _current = new List<string>(); _clicked = _sliderNext = _slid = false; }
+        internal static bool EndFrame() { LastFrame = _current; PendingClick = PendingSlider = null; return _clicked || _slid; }
+        internal static void Text(string s)
+        {
+            if (string.IsNullOrEmpty(s)) return;
+            _current.Add(s);
+            if (PendingSlider != null && !_slid && Squash(s) == PendingSlider) _sliderNext = true;
+        }
+        // Labels compare trimmed, with runs of spaces read as one (list rows pad their columns).
+        internal static string Squash(string s) => string.Join(" ", s.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
         internal static bool Pressed(string text)
         {
-            if (PendingClick == null || text == null || _clicked || text.Trim() != PendingClick) return false;
+            if (PendingClick == null || text == null || _clicked || Squash(text) != PendingClick) return false;
             _clicked = true; return true;
         }
         internal static bool Button(string text) { Text("[" + text + "]"); return Pressed(text); }
         internal static bool Toggle(bool value, string text) { Text((value ? "[x] " : "[ ] ") + text); return Pressed(text) ? !value : value; }
-        internal static float Slider(float value) { Text("<" + value.ToString("0.###", CultureInfo.InvariantCulture) + ">"); return value; }
+        internal static float Slider(float value, float left, float right)
+        {
+            Text("<" + value.ToString("0.###", CultureInfo.InvariantCulture) + ">");
+            if (!_sliderNext) return value;
+            _sliderNext = false; _slid = true;
+            return Mathf.Clamp(PendingValue, Mathf.Min(left, right), Mathf.Max(left, right));
+        }
     }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
@@ -138,7 +154,7 @@ namespace UnityEngine
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Imgui.Button(content?.text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Imgui.Toggle(value, text);
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Imgui.Toggle(value, text);
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => Imgui.Slider(value);
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => Imgui.Slider(value, leftValue, rightValue);
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }

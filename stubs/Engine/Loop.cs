@@ -15,6 +15,8 @@ namespace UnityEngine
         // uGUI half of Click/Screen, registered by the UI stand-in.
         public static Func<string, bool> UiClick;
         public static Func<IEnumerable<string>> UiTexts;
+        public static Func<string, float, bool> UiSlide;
+        public static Func<string, int, bool> UiClickNth;
 
         public static IReadOnlyList<string> Drawn => Imgui.LastFrame;
         public static bool LastClickHit { get; private set; }
@@ -31,12 +33,22 @@ namespace UnityEngine
         public static void Release(KeyCode key) { if (Input.Held.Remove(key)) Input.PendingUp.Add(key); }
 
         // Clicks the IMGUI control with this text in the coming frame, and every active uGUI button with it now.
-        public static bool Click(string label)
+        // nth > 0: only the nth uGUI button with it, in screen order.
+        public static bool Click(string label, int nth = 0)
         {
-            Imgui.PendingClick = label.Trim();
-            bool ui = UiClick != null && UiClick(label);
+            Imgui.PendingClick = Imgui.Squash(label);
+            bool ui = nth > 0 ? UiClickNth != null && UiClickNth(label, nth) : UiClick != null && UiClick(label);
             LastClickHit = ui;
             return ui;
+        }
+
+        // Moves, in the coming frame, the first IMGUI slider drawn after a text reading label to value,
+        // and now every uGUI slider captioned label.
+        public static void Slide(string label, float value)
+        {
+            Imgui.PendingSlider = Imgui.Squash(label);
+            Imgui.PendingValue = value;
+            LastClickHit = UiSlide != null && UiSlide(label, value);
         }
 
         public static void Frame(float dt = 1f / 30f)

@@ -14,20 +14,58 @@ namespace UnityEngine.UI
         {
             EngineLoop.UiClick = Click;
             EngineLoop.UiTexts = Texts;
+            EngineLoop.UiSlide = Slide;
+            EngineLoop.UiClickNth = Click;
         }
 
+        // Moves every live, active, interactable slider labelled label to value (clamped, and told to its
+        // listeners, as a drag does). A slider is labelled by the last text among its earlier siblings;
+        // it matches when that text, spaces squashed, begins with label. Returns whether any matched.
+        public static bool Slide(string label, float value)
+        {
+            var want = Squash(label);
+            bool hit = false;
+            foreach (var s in Object.FindObjectsByType<Slider>(FindObjectsInactive.Exclude).ToList())
+            {
+                if (s == null || !s.isActiveAndEnabled || !s.IsInteractable()) continue;
+                TMP_Text caption = null;
+                var parent = s.transform.parent;
+                for (int i = 0; parent != null && i < s.transform.GetSiblingIndex(); i++)
+                {
+                    var t = parent.GetChild(i).GetComponent<TMP_Text>();
+                    if (t != null && t.isActiveAndEnabled) caption = t;
+                }
+                if (caption == null || !Squash(caption.text).StartsWith(want, StringComparison.Ordinal)) continue;
+                hit = true;
+                try { s.value = value; }
+                catch (Exception e) { Console.Error.WriteLine("[UI] slide of \"" + want + "\" failed: " + e); }
+            }
+            return hit;
+        }
+
+        private static string Squash(string s) => string.Join(" ", (s ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+
         // Clicks every live, active button whose label (a TMP_Text of its own, not one belonging to a
-        // button inside it) reads label, trimmed and compared ordinally. A button that cannot be
+        // button inside it) reads label, trimmed, runs of spaces read as one, and compared ordinally. A button that cannot be
         // used (not interactable, or under a CanvasGroup that says so) does not react, as in Unity;
         // a listener's exception is printed and the other buttons still get their click.
         // Returns whether any button matched.
-        public static bool Click(string label)
+        public static bool Click(string label) => Click(label, 0);
+
+        // nth > 0 clicks only the nth such button (from 1) in screen order, for labels that repeat.
+        public static bool Click(string label, int nth)
         {
-            var want = (label ?? "").Trim();
+            var want = Squash(label);
             bool hit = false;
             var buttons = Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude)
                 .Where(b => b != null && b.isActiveAndEnabled && Labels(b).Contains(want))
                 .ToList();
+            if (nth > 0)
+            {
+                var roots = buttons.Select(b => b.transform.root).Distinct().ToList();
+                buttons = buttons.OrderBy(b => roots.IndexOf(b.transform.root)).ThenBy(b => Path(b.transform), Comparer<int[]>.Create(Compare))
+                    .Skip(nth - 1).Take(1).ToList();
+            }
             foreach (var b in buttons)
             {
                 if (b == null || !b.isActiveAndEnabled) continue;   // an earlier click may have removed it
@@ -42,7 +80,7 @@ namespace UnityEngine.UI
         {
             foreach (var t in b.GetComponentsInChildren<TMP_Text>(false))
                 if (t != null && t.isActiveAndEnabled && t.GetComponentInParent<Button>() == b)
-                    yield return (t.text ?? "").Trim();
+                    yield return Squash(t.text);
         }
 
         private static Vector2 Centre(Button b)
