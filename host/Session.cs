@@ -63,15 +63,28 @@ namespace Fishwarden.Host
             return s;
         }
 
-        // The game's main menu (CanvasManager's buttons), its pause menu and its font.
+        // The game's screen canvas with its main menu (CanvasManager's buttons, on a panel hidden in play),
+        // its pause menu and its font, and the scene's EventSystem.
         void BuildMenus()
         {
-            var canvas = new GameObject("Main Menu Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+            var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
+            font.name = "GameFont SDF";
+            font.sourceFontFile = new Font { name = "GameFont" };
+            var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+            var scaler = canvas.gameObject.AddComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920f, 1080f);
+            scaler.matchWidthOrHeight = 0.5f;
+            canvas.gameObject.AddComponent<GraphicRaycaster>();
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+
+            var menu = new GameObject("Main Menu", typeof(RectTransform));
+            menu.transform.SetParent(canvas.transform, false);
             var buttons = new List<GameObject>();
             foreach (var label in new[] { "PLAY", "SETTINGS", "QUIT" })
             {
                 var b = new GameObject(label + " Button", typeof(RectTransform));
-                b.transform.SetParent(canvas.transform, false);
+                b.transform.SetParent(menu.transform, false);
                 ((RectTransform)b.transform).sizeDelta = new Vector2(300f, 60f);
                 b.AddComponent<Image>();
                 b.AddComponent<UnityEngine.UI.Button>();
@@ -79,19 +92,50 @@ namespace Fishwarden.Host
                 t.transform.SetParent(b.transform, false);
                 var rt = (RectTransform)t.transform;
                 rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.sizeDelta = Vector2.zero;
-                t.AddComponent<TextMeshProUGUI>().text = label;
+                var tmp = t.AddComponent<TextMeshProUGUI>();
+                tmp.text = label; tmp.font = font; tmp.fontSize = 32f; tmp.fontStyle = FontStyles.Bold;
                 buttons.Add(b);
             }
-            canvas.gameObject.SetActive(false);
+            menu.SetActive(false);
             UnityEngine.Object.FindAnyObjectByType<CanvasManager>().SetMenu(buttons);
 
             var pause = new GameObject("Pause Holder", typeof(RectTransform));
+            pause.transform.SetParent(canvas.transform, false);
             var main = new GameObject("Main Screen", typeof(RectTransform));
             main.transform.SetParent(pause.transform, false);
-            new GameObject("Title", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().text = "PAUSED";
+            foreach (var (text, size) in new[] { ("PAUSED", 40f), ("RESUME", 18f), ("OPTIONS", 18f), ("MAIN MENU", 18f) })
+            {
+                var t = new GameObject(text, typeof(RectTransform));
+                t.transform.SetParent(main.transform, false);
+                var tmp = t.AddComponent<TextMeshProUGUI>();
+                tmp.text = text; tmp.font = font; tmp.fontSize = size; tmp.fontStyle = FontStyles.Bold;
+                tmp.color = new Color(0.96f, 0.92f, 0.84f, 1f);
+            }
+            // The options screen (shown from the pause menu) and its volume slider: track, fill and handle.
+            var options = new GameObject("Options Screen", typeof(RectTransform));
+            options.transform.SetParent(pause.transform, false);
+            options.SetActive(false);
+            var volume = new GameObject("Volume Slider", typeof(RectTransform));
+            volume.transform.SetParent(options.transform, false);
+            ((RectTransform)volume.transform).sizeDelta = new Vector2(400f, 20f);
+            volume.AddComponent<Image>();
+            var slider = volume.AddComponent<Slider>();
+            RectTransform Part(string name, Transform parent)
+            {
+                var go = new GameObject(name, typeof(RectTransform));
+                go.transform.SetParent(parent, false);
+                var rt = (RectTransform)go.transform;
+                rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.sizeDelta = Vector2.zero;
+                return rt;
+            }
+            slider.fillRect = Part("Fill", Part("Fill Area", volume.transform));
+            slider.fillRect.gameObject.AddComponent<Image>();
+            slider.handleRect = Part("Handle", Part("Handle Slide Area", volume.transform));
+            slider.targetGraphic = slider.handleRect.gameObject.AddComponent<Image>();
+            slider.value = 0.8f;
             pause.SetActive(false);
             UnityEngine.Object.FindAnyObjectByType<PauseManager>().Setup(pause, main);
-            UnityEngine.Object.FindAnyObjectByType<LocalizationManager>().SetFont(ScriptableObject.CreateInstance<TMP_FontAsset>());
+            UnityEngine.Object.FindAnyObjectByType<LocalizationManager>().SetFont(font);
         }
 
         /// <summary>Carries out one command line and returns the lines it produced.</summary>
@@ -119,7 +163,10 @@ namespace Fishwarden.Host
                 case "key": EngineLoop.Press(a[0].Split('+').Select(Key).ToArray()); Frame(); break;
                 case "hold": EngineLoop.Hold(Key(a[0])); break;
                 case "release": EngineLoop.Release(Key(a[0])); break;
-                case "click": Click(string.Join(" ", a)); break;
+                case "click":
+                    int nth = a.Count > 1 && a[a.Count - 1].StartsWith("#") && int.TryParse(a[a.Count - 1].Substring(1), out var n) ? n : 0;
+                    Click(string.Join(" ", nth > 0 ? a.Take(a.Count - 1) : a), nth); break;
+                case "slide": Slide(string.Join(" ", a.Take(a.Count - 1)), float.Parse(a[a.Count - 1], CultureInfo.InvariantCulture)); break;
                 case "wait": Wait(float.Parse(a[0], CultureInfo.InvariantCulture)); break;
                 case "wall": World.Wall("Wall", Vec(a[0]), Vec(a[1])); Show("[host] wall at " + a[0] + " size " + a[1]); break;
                 case "screen": Frame(); foreach (var s in EngineLoop.Screen()) Show("[screen] " + s); break;
@@ -128,6 +175,7 @@ namespace Fishwarden.Host
                 case "island": OnlineIslandManager.TpToSpecificIsland(byte.Parse(a[0])); Frame(); Show("[host] the lobby travels to island " + a[0]); break;
                 case "config": SetConfig(a[0], string.Join(" ", a.Skip(1))); break;
                 case "show": ShowState(a.Count > 0 ? a[0] : null); break;
+                case "destroy": DestroyPart(a[0]); break;
                 default: Show("[host] unknown command: " + cmd); break;
             }
         }
@@ -250,11 +298,29 @@ namespace Fishwarden.Host
 
         // ---------------------------------------------------------------- the host's hands
 
-        void Click(string label)
+        void Click(string label, int nth = 0)
         {
-            bool ui = EngineLoop.Click(label);
+            bool ui = EngineLoop.Click(label, nth);
             Frame();
-            Show("[host] click " + label + (ui || EngineLoop.LastClickHit ? "" : " - nothing on screen has that label"));
+            Show("[host] click " + label + (nth > 0 ? " #" + nth : "") + (ui || EngineLoop.LastClickHit ? "" : " - nothing on screen has that label"));
+        }
+
+        // Drags the drawn slider under the text LABEL to VALUE.
+        void Slide(string label, float value)
+        {
+            EngineLoop.Slide(label, value);
+            Frame();
+            Show("[host] slide " + label + " to " + value.ToString(CultureInfo.InvariantCulture) + (EngineLoop.LastClickHit ? "" : " - no slider under that label on screen"));
+        }
+
+        // The scene loses the game's TYPE component (e.g. CanvasManager, as before the menus load).
+        void DestroyPart(string type)
+        {
+            var t = typeof(Server).Assembly.GetType(type) ?? throw new ArgumentException("the game has no type " + type);
+            var part = UnityEngine.Object.FindAnyObjectByType(t) ?? throw new ArgumentException("no " + type + " in the scene");
+            UnityEngine.Object.Destroy(part);
+            Frame();
+            Show("[host] the scene has no " + type + " now");
         }
 
         /// <summary>The settings file as the host edits it: a value for Section/Key, saved at once.</summary>
