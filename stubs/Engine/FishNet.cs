@@ -36,14 +36,22 @@ namespace FishNet.Connection
         public int ClientId { get; }
         public bool IsActive { get; private set; }
 
-        // Disconnects the client and despawns everything it owns.
+        // Disconnects the client; everything it owns is despawned when the transport reports the
+        // disconnect, on the next frame (Dropped), not inside the caller's loop.
         public void Kick(KickReason kickReason, LoggingType loggingType = LoggingType.Common, string log = "")
         {
             if (!IsActive) return;
             IsActive = false;
-            foreach (var no in UnityEngine.Object.FindObjectsByType<NetworkObject>(UnityEngine.FindObjectsInactive.Include).Where(n => n.Owner == this).ToList())
-                if (no != null) no.Despawn();
+            _dropping.Add(this);
             Kicked?.Invoke(this, log);
+        }
+        static readonly List<NetworkConnection> _dropping = new List<NetworkConnection>();
+        internal static void Dropped()
+        {
+            var gone = _dropping.ToList();
+            _dropping.Clear();
+            foreach (var no in UnityEngine.Object.FindObjectsByType<NetworkObject>(UnityEngine.FindObjectsInactive.Include).Where(n => gone.Contains(n.Owner)).ToList())
+                if (no != null) no.Despawn();
         }
         public override string ToString() => "Id [" + ClientId + "]";
     }

@@ -42,6 +42,7 @@ namespace UnityEngine
         public static void Frame(float dt = 1f / 30f)
         {
             Time.Advance(dt);
+            FishNet.Connection.NetworkConnection.Dropped();
             Input.BeginFrame();
             var live = Object.Live.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled).ToList();
             foreach (var b in live) if (b.isActiveAndEnabled && !b._started) { b._started = true; if (b.Call("Start") is IEnumerator e) b.StartCoroutine(e); }
