@@ -84,11 +84,14 @@ namespace Fishwarden.Host
             }
             canvas.gameObject.SetActive(false);
             UnityEngine.Object.FindAnyObjectByType<CanvasManager>().SetMenu(buttons);
+            new GameObject("HUD Canvas", typeof(RectTransform)).AddComponent<Canvas>();   // the in-game HUD, up while playing
 
             var pause = new GameObject("Pause Holder", typeof(RectTransform));
             var main = new GameObject("Main Screen", typeof(RectTransform));
             main.transform.SetParent(pause.transform, false);
-            new GameObject("Title", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().text = "PAUSED";
+            var title = new GameObject("Title", typeof(RectTransform));
+            title.transform.SetParent(main.transform, false);
+            title.AddComponent<TextMeshProUGUI>().text = "PAUSED";
             pause.SetActive(false);
             UnityEngine.Object.FindAnyObjectByType<PauseManager>().Setup(pause, main);
             UnityEngine.Object.FindAnyObjectByType<LocalizationManager>().SetFont(ScriptableObject.CreateInstance<TMP_FontAsset>());
@@ -111,7 +114,7 @@ namespace Fishwarden.Host
             switch (cmd)
             {
                 case "join": Join(a[0], ulong.Parse(a[1]), a.Skip(2).ToList()); break;
-                case "spawn": Spawn(a[0], a.Count > 1 ? a[1] : "0,0,0"); break;
+                case "spawn": Spawn(a[0], a.Count > 1 ? a[1] : "0,0,0", a.Count > 2 ? a[2] : a[0]); break;
                 case "leave": Leave(a[0], a.Count > 1 && a[1] == "broken"); break;
                 case "send": Send(a[0], a[1], a.Skip(2).ToList()); break;
                 case "move": Move(a[0], Vec(a[1])); break;
@@ -128,6 +131,8 @@ namespace Fishwarden.Host
                 case "island": OnlineIslandManager.TpToSpecificIsland(byte.Parse(a[0])); Frame(); Show("[host] the lobby travels to island " + a[0]); break;
                 case "config": SetConfig(a[0], string.Join(" ", a.Skip(1))); break;
                 case "show": ShowState(a.Count > 0 ? a[0] : null); break;
+                case "boss": World.Boss(a[0], Vec(a[1]), int.Parse(a[2])); Frame(); Show($"[host] the boss {a[0]} is up at {a[1]}"); break;
+                case "chat": ChatManager.IsTyping = a[0] == "open"; Frame(); Show("[host] chat box " + (ChatManager.IsTyping ? "open - typing" : "closed")); break;
                 default: Show("[host] unknown command: " + cmd); break;
             }
         }
@@ -151,13 +156,13 @@ namespace Fishwarden.Host
             Show($"[host] {name} joined as connection {conn.ClientId}" + (late >= 0 ? " (Client object late)" : ""));
         }
 
-        // NAME's client sends another SpawnPlayer packet, with hat,outfit,accessory indexes.
-        void Spawn(string name, string skins)
+        // NAME's client sends another SpawnPlayer packet, with hat,outfit,accessory indexes (and the name it claims).
+        void Spawn(string name, string skins, string claimed)
         {
             var p = PlayerNamed(name);
             var s = skins.Split(',').Select(byte.Parse).ToArray();
             Net.Deliver(Server.Instance, "SpawnPlayer", Conn(name),
-                World.SpawnPacket(p != null ? p.SteamID : 0UL, name, p != null ? p.transform.position : Vector3.zero, s[0], s[1], s[2]));
+                World.SpawnPacket(p != null ? p.SteamID : 0UL, claimed, p != null ? p.transform.position : Vector3.zero, s[0], s[1], s[2]));
             Frame();
         }
 
@@ -273,15 +278,31 @@ namespace Fishwarden.Host
             if (name == null)
             {
                 Show($"[world] money {MoneyManager.Money}, island {OnlineIslandManager.CurIsland}, players {string.Join(", ", PlayerManager.Players.Select(p => p == null ? "(destroyed)" : p.SteamName))}");
+                Show($"[world] lobby size: FishNet cap {UnityEngine.Object.FindAnyObjectByType<NetworkManager>().ServerManager.GetMaximumClients()}, " +
+                     $"game MaxPlayers {SteamLobby.MaxPlayers}, Steam member limit {Steamworks.SteamMatchmaking.GetLobbyMemberLimit(SteamLobby.CurrentLobbyID)}");
                 return;
             }
             var p = PlayerNamed(name);
-            if (p == null) { Show("[world] " + name + " is not in the lobby"); return; }
+            if (p == null) { ShowThing(name); return; }
             var at = p.transform.position;
             var held = p.Holding.HeldItem;
             Show($"[world] {p.SteamName}: health {p.Vitals.Health}{(p.Dying.IsDead ? " (dead)" : "")}, at ({at.x:0.#},{at.y:0.#},{at.z:0.#}), " +
                  $"holding {(held == null ? "nothing" : held.name.Replace("(Clone)", "") + " x" + held.Multiplier.ToString("0.##", CultureInfo.InvariantCulture))}, " +
                  $"pockets {p.Inventory.Items.Count}, connected {(_conns.TryGetValue(name, out var c) ? c.IsActive : false)}");
+            var voice = p.GetComponent<PlayerVoice>();
+            if (voice != null && voice.Frames > 0) Show($"[world] {p.SteamName}: voice frames relayed {voice.Frames} (lobby-wide {PlayerVoice.Relayed})");
+        }
+
+        // A creature or a live item by name: where it is, its health or who holds it.
+        void ShowThing(string name)
+        {
+            Component thing = null;
+            try { thing = Find<Creature>(name); } catch (ArgumentException) { try { thing = Find<Item>(name); } catch (ArgumentException) { } }
+            if (thing == null) { Show("[world] " + name + " is not in the lobby"); return; }
+            var at = thing.transform.position;
+            Show($"[world] {name}: at ({at.x:0.#},{at.y:0.#},{at.z:0.#}), " + (thing is Creature cr
+                ? $"health {cr.Health}{(cr.IsDead ? " (dead)" : "")}{(cr == BossManager.Boss ? " (the boss)" : "")}"
+                : $"held by {((Item)thing).Holder?.SteamName ?? "nobody"}"));
         }
 
         // ---------------------------------------------------------------- frames
