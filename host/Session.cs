@@ -297,12 +297,12 @@ namespace Fishwarden.Host
         void ShowThing(string name)
         {
             Component thing = null;
-            try { thing = Find<Creature>(name); } catch (ArgumentException) { try { thing = Find<Item>(name); } catch (ArgumentException) { } }
+            try { thing = Find<Item>(name); } catch (ArgumentException) { try { thing = Find<Creature>(name); } catch (ArgumentException) { } }
             if (thing == null) { Show("[world] " + name + " is not in the lobby"); return; }
             var at = thing.transform.position;
-            Show($"[world] {name}: at ({at.x:0.#},{at.y:0.#},{at.z:0.#}), " + (thing is Creature cr
-                ? $"health {cr.Health}{(cr.IsDead ? " (dead)" : "")}{(cr == BossManager.Boss ? " (the boss)" : "")}"
-                : $"held by {((Item)thing).Holder?.SteamName ?? "nobody"}"));
+            Show($"[world] {name}: at ({at.x:0.#},{at.y:0.#},{at.z:0.#}), " + (thing is Item it
+                ? $"held by {(it.Holder != null ? it.Holder.SteamName : "nobody")}"
+                : $"health {((Creature)thing).Health}{(((Creature)thing).IsDead ? " (dead)" : "")}{(thing == BossManager.Boss ? " (the boss)" : "")}"));
         }
 
         // ---------------------------------------------------------------- frames

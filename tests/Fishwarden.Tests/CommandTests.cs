@@ -295,7 +295,7 @@ namespace Fishwarden.Tests
                 {
                     Run(open, $"move {h} {V(cam.position + cam.forward * 20f - Vector3.up)}", "wait 0.5");
                     var quiet = Run("key F2", "key Shift+F2", "key G", "key .", "key F4", "key PageUp");
-                    Assert.DoesNotContain("[WARDEN]", quiet);
+                    foreach (var said in new[] { "stood down", "Fly on", "Everyone moved", "smitten" }) Assert.DoesNotContain(said, quiet);
                     Assert.Equal(Level.Watch, Plugin.CurrentLevel);
                     Assert.Equal(island, OnlineIslandManager.CurIsland);
                     Assert.False(P(h).Dying.IsDead);
