@@ -155,7 +155,7 @@ namespace Fishwarden.Host
             switch (cmd)
             {
                 case "join": Join(a[0], ulong.Parse(a[1]), a.Skip(2).ToList()); break;
-                case "spawn": Spawn(a[0], a.Count > 1 ? a[1] : "0,0,0"); break;
+                case "spawn": Spawn(a[0], a.Count > 1 ? a[1] : "0,0,0", a.Count > 2 ? a[2] : a[0]); break;
                 case "leave": Leave(a[0], a.Count > 1 && a[1] == "broken"); break;
                 case "send": Send(a[0], a[1], a.Skip(2).ToList()); break;
                 case "move": Move(a[0], Vec(a[1])); break;
@@ -178,6 +178,8 @@ namespace Fishwarden.Host
                 case "oneshot": ServerSettings.OneShotEnabled = a[0] == "on"; Frame(); Show("[host] one-shot " + (ServerSettings.OneShotEnabled ? "on" : "off")); break;
                 case "stand": { var item = ItemNamed(a[0]); new GameObject("Stand " + item.name).AddComponent<ItemPurchasable>().Stock(item); Frame(); Show("[host] a shop stand now sells " + item.name); break; }
                 case "destroy": DestroyPart(a[0]); break;
+                case "boss": World.Boss(a[0], Vec(a[1]), int.Parse(a[2])); Frame(); Show($"[host] the boss {a[0]} is up at {a[1]}"); break;
+                case "chat": ChatManager.IsTyping = a[0] == "open"; Frame(); Show("[host] chat box " + (ChatManager.IsTyping ? "open - typing" : "closed")); break;
                 default: Show("[host] unknown command: " + cmd); break;
             }
         }
@@ -202,15 +204,15 @@ namespace Fishwarden.Host
             Show($"[host] {name} joined as connection {conn.ClientId}" + (late >= 0 ? " (Client object late)" : ""));
         }
 
-        // NAME's client sends another SpawnPlayer packet, with hat,outfit,accessory indexes
+        // NAME's client sends another SpawnPlayer packet, with hat,outfit,accessory indexes and the name it claims
         // (a NAME not yet joined: a new client whose first SpawnPlayer this is).
-        void Spawn(string name, string skins)
+        void Spawn(string name, string skins, string claimed)
         {
             var p = PlayerNamed(name);
             var s = skins.Split(',').Select(byte.Parse).ToArray();
             if (!_conns.ContainsKey(name)) { _conns[name] = new NetworkConnection(_nextClientId++); World.AddClient(_conns[name]); }
             Net.Deliver(Server.Instance, "SpawnPlayer", Conn(name),
-                World.SpawnPacket(p != null ? p.SteamID : 0UL, name, p != null ? p.transform.position : Vector3.zero, s[0], s[1], s[2]));
+                World.SpawnPacket(p != null ? p.SteamID : 0UL, claimed, p != null ? p.transform.position : Vector3.zero, s[0], s[1], s[2]));
             Frame();
         }
 
@@ -345,17 +347,31 @@ namespace Fishwarden.Host
             {
                 Show($"[world] money {MoneyManager.Money}, island {OnlineIslandManager.CurIsland}, players {string.Join(", ", PlayerManager.Players.Select(p => p == null ? "(destroyed)" : p.SteamName))}, " +
                      $"projectiles {Server.Instance.Projectiles} (hits {Server.Instance.ProjectileHits})");
+                Show($"[world] lobby size: FishNet cap {UnityEngine.Object.FindAnyObjectByType<NetworkManager>().ServerManager.GetMaximumClients()}, " +
+                     $"game MaxPlayers {SteamLobby.MaxPlayers}, Steam member limit {Steamworks.SteamMatchmaking.GetLobbyMemberLimit(SteamLobby.CurrentLobbyID)}");
                 return;
             }
             var p = PlayerNamed(name);
-            var beast = p == null ? UnityEngine.Object.FindObjectsByType<Creature>(FindObjectsInactive.Exclude).FirstOrDefault(c => c.name == name) : null;
-            if (beast != null) { Show($"[world] {name}: health {beast.Health}{(beast.IsDead ? " (dead, killed by " + (beast.Killer != null ? beast.Killer.SteamName : "?") + ")" : "")}"); return; }
-            if (p == null) { Show("[world] " + name + " is not in the lobby"); return; }
+            if (p == null) { ShowThing(name); return; }
             var at = p.transform.position;
             var held = p.Holding.HeldItem;
             Show($"[world] {p.SteamName}: health {p.Vitals.Health}{(p.Dying.IsDead ? " (dead)" : "")}, at ({at.x:0.#},{at.y:0.#},{at.z:0.#}), " +
                  $"holding {(held == null ? "nothing" : held.name.Replace("(Clone)", "") + " x" + held.Multiplier.ToString("0.##", CultureInfo.InvariantCulture))}, " +
                  $"pockets {p.Inventory.Items.Count}, connected {(_conns.TryGetValue(name, out var c) ? c.IsActive : false)}");
+            var voice = p.GetComponent<PlayerVoice>();
+            if (voice != null && voice.Frames > 0) Show($"[world] {p.SteamName}: voice frames relayed {voice.Frames} (lobby-wide {PlayerVoice.Relayed})");
+        }
+
+        // A creature or a live item by name: where it is, its health or who holds it.
+        void ShowThing(string name)
+        {
+            Component thing = null;
+            try { thing = Find<Item>(name); } catch (ArgumentException) { try { thing = Find<Creature>(name); } catch (ArgumentException) { } }
+            if (thing == null) { Show("[world] " + name + " is not in the lobby"); return; }
+            var at = thing.transform.position;
+            Show($"[world] {name}: at ({at.x:0.#},{at.y:0.#},{at.z:0.#}), " + (thing is Item it
+                ? $"held by {(it.Holder != null ? it.Holder.SteamName : "nobody")}"
+                : $"health {((Creature)thing).Health}{(((Creature)thing).IsDead ? " (dead)" : "")}{(thing == BossManager.Boss ? " (the boss)" : "")}"));
         }
 
         // ---------------------------------------------------------------- frames
