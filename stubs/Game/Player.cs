@@ -156,6 +156,8 @@ public class PlayerMovement : MonoBehaviour
     void FixedUpdate()
     {
         if (_player != null && _player == Player.LocalPlayer) Move();
+        // Another player's body: its own client's ground test, as its Grounded reaches this machine.
+        else Grounded = Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, 0.6f, ~0, QueryTriggerInteraction.Ignore);
     }
 
     /// <summary>One step: the velocity moves the body, then input, gravity, ground and water decide the next velocity.</summary>
