@@ -125,7 +125,7 @@ namespace Fishwarden.Host
                 case "screen": Frame(); foreach (var s in EngineLoop.Screen()) Show("[screen] " + s); break;
                 case "guest": _guest = true; InstanceFinder.IsServer = false; Frame(); Show("[host] now a guest in a lobby hosted elsewhere"); break;
                 case "host": _guest = false; InstanceFinder.IsServer = true; Frame(); Show("[host] hosting again"); break;
-                case "island": OnlineIslandManager.TpToSpecificIsland(byte.Parse(a[0])); Frame(); Show("[host] the lobby travels to island " + a[0]); break;
+                case "island": Island(byte.Parse(a[0])); Show("[host] the lobby travels to island " + a[0]); break;
                 case "config": SetConfig(a[0], string.Join(" ", a.Skip(1))); break;
                 case "show": ShowState(a.Count > 0 ? a[0] : null); break;
                 default: Show("[host] unknown command: " + cmd); break;
@@ -145,7 +145,8 @@ namespace Fishwarden.Host
                 float after = late + 1 < opts.Count && float.TryParse(opts[late + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out var sec) ? sec : 0.2f;
                 _lateClients.Add((Time.realtimeSinceStartup + after, conn));
             }
-            var at = IslandManager.Spawns[OnlineIslandManager.CurIsland] + new Vector3(2f * _nextClientId, 0f, 0f);
+            // Side by side on the island (60 m across), wrapping so late joiners still stand on it.
+            var at = IslandManager.Spawns[OnlineIslandManager.CurIsland] + new Vector3(2f * (_nextClientId % 14), 0f, 0f);
             Net.Deliver(Server.Instance, "SpawnPlayer", conn, World.SpawnPacket(steamId, name, at));
             Frame();
             Show($"[host] {name} joined as connection {conn.ClientId}" + (late >= 0 ? " (Client object late)" : ""));
@@ -184,6 +185,20 @@ namespace Fishwarden.Host
             // A guest sees other players where the remote server says they are.
             if (_guest) p.transform.position = to;
             else Net.Deliver(Server.Instance, "UpdatePlayerPosRot", Conn(name), p, to, Quaternion.identity);
+            Frame();
+        }
+
+        // The lobby travels. A guest hears it from the remote server: the island changes, and a frame later the
+        // server's teleport of this machine's player arrives.
+        void Island(byte n)
+        {
+            if (!_guest) OnlineIslandManager.TpToSpecificIsland(n);
+            else
+            {
+                OnlineIslandManager.CurIsland = n;
+                Frame();
+                Net.Deliver(Player.LocalPlayer, "RPCTeleport", HostConnection, IslandManager.Spawns[n], 0f);
+            }
             Frame();
         }
 
@@ -273,6 +288,9 @@ namespace Fishwarden.Host
             if (name == null)
             {
                 Show($"[world] money {MoneyManager.Money}, island {OnlineIslandManager.CurIsland}, players {string.Join(", ", PlayerManager.Players.Select(p => p == null ? "(destroyed)" : p.SteamName))}");
+                var nm = UnityEngine.Object.FindAnyObjectByType<NetworkManager>();
+                Show($"[world] boat at y {(Boat.Current != null ? Boat.Current.transform.position.y : float.NaN):0.##}; lobby caps: game {SteamLobby.MaxPlayers}, " +
+                     $"FishNet {nm.ServerManager.GetMaximumClients()}, Steam {Steamworks.SteamMatchmaking.GetLobbyMemberLimit(SteamLobby.CurrentLobbyID)}");
                 return;
             }
             var p = PlayerNamed(name);
@@ -282,6 +300,7 @@ namespace Fishwarden.Host
             Show($"[world] {p.SteamName}: health {p.Vitals.Health}{(p.Dying.IsDead ? " (dead)" : "")}, at ({at.x:0.#},{at.y:0.#},{at.z:0.#}), " +
                  $"holding {(held == null ? "nothing" : held.name.Replace("(Clone)", "") + " x" + held.Multiplier.ToString("0.##", CultureInfo.InvariantCulture))}, " +
                  $"pockets {p.Inventory.Items.Count}, connected {(_conns.TryGetValue(name, out var c) ? c.IsActive : false)}");
+            if (!p.Initialized) Show("[world] " + p.SteamName + " is not initialized (black screen)");
         }
 
         // ---------------------------------------------------------------- frames
