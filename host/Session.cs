@@ -172,7 +172,7 @@ namespace Fishwarden.Host
                 case "screen": Frame(); foreach (var s in EngineLoop.Screen()) Show("[screen] " + s); break;
                 case "guest": _guest = true; InstanceFinder.IsServer = false; Frame(); Show("[host] now a guest in a lobby hosted elsewhere"); break;
                 case "host": _guest = false; InstanceFinder.IsServer = true; Frame(); Show("[host] hosting again"); break;
-                case "island": OnlineIslandManager.TpToSpecificIsland(byte.Parse(a[0])); Frame(); Show("[host] the lobby travels to island " + a[0]); break;
+                case "island": Island(byte.Parse(a[0])); Show("[host] the lobby travels to island " + a[0]); break;
                 case "config": SetConfig(a[0], string.Join(" ", a.Skip(1))); break;
                 case "show": ShowState(a.Count > 0 ? a[0] : null); break;
                 case "oneshot": ServerSettings.OneShotEnabled = a[0] == "on"; Frame(); Show("[host] one-shot " + (ServerSettings.OneShotEnabled ? "on" : "off")); break;
@@ -239,6 +239,20 @@ namespace Fishwarden.Host
             // A guest sees other players where the remote server says they are.
             if (_guest) p.transform.position = to;
             else Net.Deliver(Server.Instance, "UpdatePlayerPosRot", Conn(name), p, to, Quaternion.identity);
+            Frame();
+        }
+
+        // The lobby travels. A guest hears it from the remote server: the island changes, and a frame later the
+        // server's teleport of this machine's player arrives.
+        void Island(byte n)
+        {
+            if (!_guest) OnlineIslandManager.TpToSpecificIsland(n);
+            else
+            {
+                OnlineIslandManager.CurIsland = n;
+                Frame();
+                Net.Deliver(Player.LocalPlayer, "RPCTeleport", HostConnection, IslandManager.Spawns[n], 0f);
+            }
             Frame();
         }
 
@@ -347,8 +361,9 @@ namespace Fishwarden.Host
             {
                 Show($"[world] money {MoneyManager.Money}, island {OnlineIslandManager.CurIsland}, players {string.Join(", ", PlayerManager.Players.Select(p => p == null ? "(destroyed)" : p.SteamName))}, " +
                      $"projectiles {Server.Instance.Projectiles} (hits {Server.Instance.ProjectileHits})");
-                Show($"[world] lobby size: FishNet cap {UnityEngine.Object.FindAnyObjectByType<NetworkManager>().ServerManager.GetMaximumClients()}, " +
-                     $"game MaxPlayers {SteamLobby.MaxPlayers}, Steam member limit {Steamworks.SteamMatchmaking.GetLobbyMemberLimit(SteamLobby.CurrentLobbyID)}");
+                var nm = UnityEngine.Object.FindAnyObjectByType<NetworkManager>();
+                Show($"[world] boat at y {(Boat.Current != null ? Boat.Current.transform.position.y : float.NaN):0.##}; lobby caps: game {SteamLobby.MaxPlayers}, " +
+                     $"FishNet {nm.ServerManager.GetMaximumClients()}, Steam {Steamworks.SteamMatchmaking.GetLobbyMemberLimit(SteamLobby.CurrentLobbyID)}");
                 return;
             }
             var p = PlayerNamed(name);
@@ -358,6 +373,7 @@ namespace Fishwarden.Host
             Show($"[world] {p.SteamName}: health {p.Vitals.Health}{(p.Dying.IsDead ? " (dead)" : "")}, at ({at.x:0.#},{at.y:0.#},{at.z:0.#}), " +
                  $"holding {(held == null ? "nothing" : held.name.Replace("(Clone)", "") + " x" + held.Multiplier.ToString("0.##", CultureInfo.InvariantCulture))}, " +
                  $"pockets {p.Inventory.Items.Count}, connected {(_conns.TryGetValue(name, out var c) ? c.IsActive : false)}");
+            if (!p.Initialized) Show("[world] " + p.SteamName + " is not initialized (black screen)");
             var voice = p.GetComponent<PlayerVoice>();
             if (voice != null && voice.Frames > 0) Show($"[world] {p.SteamName}: voice frames relayed {voice.Frames} (lobby-wide {PlayerVoice.Relayed})");
         }
