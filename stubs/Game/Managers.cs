@@ -1,5 +1,6 @@
 // Stand-in for the game's managers and settings (players, items, money, islands, chat, menus, skins, lobby), written for Fish Warden's host program.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -173,8 +174,14 @@ public static class OnlineIslandManager
     /// <summary>The lobby travels: every player is teleported to that island's spawn, side by side.</summary>
     public static void TpToSpecificIsland(byte island)
     {
-        Vector3 at = IslandManager.Spawns[island];
         CurIsland = island;
+        // The island loads first; everyone is moved onto it a frame later.
+        Server.Instance.StartCoroutine(MoveLobby(IslandManager.Spawns[island]));
+    }
+
+    static IEnumerator MoveLobby(Vector3 at)
+    {
+        yield return null;
         int i = 0;
         foreach (var p in PlayerManager.Players.ToArray())
             if (p != null) Server.Instance.TeleportPlayer(p, at + new Vector3(1.5f * i++, 0f, 0f), 0f);

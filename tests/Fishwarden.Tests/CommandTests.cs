@@ -284,7 +284,7 @@ namespace Fishwarden.Tests
 
                 Run("key .");
                 Assert.Equal((island + 1) % 5, OnlineIslandManager.CurIsland);
-                Run("key ,");
+                Run("key ,", "wait 0.1");
                 Assert.Equal(island, OnlineIslandManager.CurIsland);
 
                 var cam = Player.LocalPlayer.CurCam.transform;
