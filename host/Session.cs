@@ -66,6 +66,7 @@ namespace Fishwarden.Host
         // The game's main menu (CanvasManager's buttons), its pause menu and its font.
         void BuildMenus()
         {
+            new GameObject("HUD Canvas", typeof(RectTransform)).AddComponent<Canvas>();   // the in-play screen
             var canvas = new GameObject("Main Menu Canvas", typeof(RectTransform)).AddComponent<Canvas>();
             var buttons = new List<GameObject>();
             foreach (var label in new[] { "PLAY", "SETTINGS", "QUIT" })

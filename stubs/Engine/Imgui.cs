@@ -18,9 +18,11 @@ namespace UnityEngine
         internal static void Text(string s) { if (!string.IsNullOrEmpty(s)) _current.Add(s); }
         internal static bool Pressed(string text)
         {
-            if (PendingClick == null || text == null || _clicked || text.Trim() != PendingClick) return false;
+            // Runs of spaces count as one, as the host reads a padded label off the screen.
+            if (PendingClick == null || text == null || _clicked || Words(text) != Words(PendingClick)) return false;
             _clicked = true; return true;
         }
+        static string Words(string s) => string.Join(" ", s.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
         internal static bool Button(string text) { Text("[" + text + "]"); return Pressed(text); }
         internal static bool Toggle(bool value, string text) { Text((value ? "[x] " : "[ ] ") + text); return Pressed(text) ? !value : value; }
         internal static float Slider(float value) { Text("<" + value.ToString("0.###", CultureInfo.InvariantCulture) + ">"); return value; }

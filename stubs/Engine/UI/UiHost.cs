@@ -17,13 +17,13 @@ namespace UnityEngine.UI
         }
 
         // Clicks every live, active button whose label (a TMP_Text of its own, not one belonging to a
-        // button inside it) reads label, trimmed and compared ordinally. A button that cannot be
+        // button inside it) reads label (runs of spaces as one, compared ordinally). A button that cannot be
         // used (not interactable, or under a CanvasGroup that says so) does not react, as in Unity;
         // a listener's exception is printed and the other buttons still get their click.
         // Returns whether any button matched.
         public static bool Click(string label)
         {
-            var want = (label ?? "").Trim();
+            var want = Words(label);
             bool hit = false;
             var buttons = Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude)
                 .Where(b => b != null && b.isActiveAndEnabled && Labels(b).Contains(want))
@@ -42,8 +42,10 @@ namespace UnityEngine.UI
         {
             foreach (var t in b.GetComponentsInChildren<TMP_Text>(false))
                 if (t != null && t.isActiveAndEnabled && t.GetComponentInParent<Button>() == b)
-                    yield return (t.text ?? "").Trim();
+                    yield return Words(t.text);
         }
+
+        private static string Words(string s) => string.Join(" ", (s ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
 
         private static Vector2 Centre(Button b)
         {
