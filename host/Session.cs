@@ -146,7 +146,8 @@ namespace Fishwarden.Host
                 float after = late + 1 < opts.Count && float.TryParse(opts[late + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out var sec) ? sec : 0.2f;
                 _lateClients.Add((Time.realtimeSinceStartup + after, conn));
             }
-            var at = IslandManager.Spawns[OnlineIslandManager.CurIsland] + new Vector3(2f * _nextClientId, 0f, 0f);
+            // Side by side on the island's 60 m slab, however many have joined (a row of 12, then the next row).
+            var at = IslandManager.Spawns[OnlineIslandManager.CurIsland] + new Vector3(2f * (_nextClientId % 12), 0f, 2f * (_nextClientId / 12 % 12));
             Net.Deliver(Server.Instance, "SpawnPlayer", conn, World.SpawnPacket(steamId, name, at));
             Frame();
             Show($"[host] {name} joined as connection {conn.ClientId}" + (late >= 0 ? " (Client object late)" : ""));
