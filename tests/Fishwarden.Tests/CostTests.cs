@@ -143,12 +143,12 @@ namespace Fishwarden.Tests
             string alice = Join("Alice"), bob = Join("Bob");
             try
             {
-                var early = Run("say /level strict", Take(bob, alice), Buy(bob, 3));
+                var early = Run("config Safety/WarmupMinutes 1", "say /level strict", Take(bob, alice), Buy(bob, 3));
                 Assert.False(Blocked(early, "STRONG npc-take", bob));
                 Assert.True(Blocked(early, "CERTAIN free-purchase", bob));
-                Assert.True(Blocked(Run("wait 300", Take(bob, alice)), "STRONG npc-take", bob));
+                Assert.True(Blocked(Run("wait 60", Take(bob, alice)), "STRONG npc-take", bob));
             }
-            finally { Run("say /level block"); }
+            finally { Run("config Safety/WarmupMinutes 5", "say /level block"); }
         }
 
         [Fact]
