@@ -19,6 +19,7 @@ namespace Fishwarden
             public float NextJostle;
             public float LastReact = -999f;
             public float Quiet;   // last incident or remark
+            public Vector3 Out;   // the last shove, taken back by the next
         }
 
         // Steam id -> the marked player.
@@ -77,10 +78,12 @@ namespace Fishwarden
                     if (now >= m.NextJostle)
                     {
                         m.NextJostle = now + Plugin.TrollJostleInterval.Value;
+                        // Out one way, then back: annoying, never stranding.
                         double a = _dice.NextDouble() * Math.PI * 2;
                         float r = Plugin.TrollJostleRadius.Value;
-                        Vector3 to = Body.Of(p) + new Vector3((float)Math.Cos(a) * r, 0f, (float)Math.Sin(a) * r);
-                        try { Server.Instance.TeleportPlayer(p, to, 0f); } catch { }
+                        Vector3 shove = m.Out != Vector3.zero ? -m.Out : new Vector3((float)Math.Cos(a) * r, 0f, (float)Math.Sin(a) * r);
+                        m.Out = m.Out != Vector3.zero ? Vector3.zero : shove;
+                        try { Server.Instance.TeleportPlayer(p, Body.Of(p) + shove, 0f); } catch { }
                     }
                     if (now - m.Quiet >= Plugin.TrollIdleInterval.Value)
                     {
