@@ -211,7 +211,7 @@ namespace Fishwarden.Host
             var p = PlayerNamed(name);
             var s = skins.Split(',').Select(byte.Parse).ToArray();
             if (!_conns.ContainsKey(name)) { _conns[name] = new NetworkConnection(_nextClientId++); World.AddClient(_conns[name]); }
-            Net.Deliver(Server.Instance, "SpawnPlayer", Conn(name),
+            Net.Deliver(Server.Instance, "SpawnPlayer", Live(name),
                 World.SpawnPacket(p != null ? p.SteamID : 0UL, claimed, p != null ? p.transform.position : Vector3.zero, s[0], s[1], s[2]));
             Frame();
         }
@@ -238,7 +238,7 @@ namespace Fishwarden.Host
             var p = PlayerNamed(name) ?? throw new ArgumentException("nobody called " + name);
             // A guest sees other players where the remote server says they are.
             if (_guest) p.transform.position = to;
-            else Net.Deliver(Server.Instance, "UpdatePlayerPosRot", Conn(name), p, to, Quaternion.identity);
+            else Net.Deliver(Server.Instance, "UpdatePlayerPosRot", Live(name), p, to, Quaternion.identity);
             Frame();
         }
 
@@ -259,7 +259,7 @@ namespace Fishwarden.Host
         /// <summary>NAME's client sends RPC; the arguments are parsed by the logic's parameter types.</summary>
         void Send(string name, string rpc, List<string> args)
         {
-            var conn = Conn(name);
+            var conn = Live(name);
             FishNet.Object.NetworkBehaviour target = Server.Instance;
             if (rpc == "ServerRelayFrame") target = PlayerNamed(name).GetComponent<PlayerVoice>();
             if (rpc == "RPCTeleport") target = Player.LocalPlayer;    // the server sends it to this machine's player
@@ -316,6 +316,9 @@ namespace Fishwarden.Host
 
         public NetworkConnection Conn(string name) =>
             _conns.TryGetValue(name, out var c) ? c : throw new ArgumentException("nobody joined as " + name);
+
+        // A kicked client's connection is closed: nothing it sends arrives.
+        NetworkConnection Live(string name) => Conn(name).IsActive ? Conn(name) : throw new ArgumentException(name + " is not connected");
 
         // ---------------------------------------------------------------- the host's hands
 

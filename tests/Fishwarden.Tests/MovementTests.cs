@@ -1,3 +1,4 @@
+using Fishwarden.Host;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
