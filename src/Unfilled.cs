@@ -2,14 +2,13 @@ using HarmonyLib;
 
 namespace Fishwarden
 {
-    // Nothing in the plug-in says what the three classes below do beyond these calls, so each
-    // holds exactly the members that are called, and they do nothing.
-
+    // Nothing in the plug-in says what this does beyond these calls, so they do nothing.
     internal static class WheelGuard
     {
         public static void Install(Harmony harmony) { }
     }
 
+    // Nothing in the plug-in says what this does beyond these calls, so they do nothing.
     internal static class Cheats
     {
         public static void Install(Harmony harmony) { }
@@ -17,6 +16,7 @@ namespace Fishwarden
         public static void Tick() { }
     }
 
+    // Nothing in the plug-in says what this does beyond these calls, so they do nothing.
     internal static class Kit
     {
         public static void Install(Harmony harmony) { }
