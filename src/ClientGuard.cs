@@ -24,10 +24,6 @@ namespace Fishwarden
                 Player me = Player.LocalPlayer;
                 if (me == null || __instance != me) return true;
 
-                // The game moving *us* between islands is a long teleport too, so for a
-                // short while after the island changes every teleport stands.
-                if (Time.realtimeSinceStartup < _islandGraceUntil) return true;
-
                 // First, because it is not a refusal - it is protection against
                 // coordinates that are not a place at all.
                 if (!Body.Sane(__1))
@@ -35,6 +31,10 @@ namespace Fishwarden
                     Bark($"[Anchor] refused a teleport to coordinates that are not a place - this crashes the game and has been dropped.");
                     return false;
                 }
+
+                // The game moving *us* between islands is a long teleport too, so for a
+                // short while after the island changes every teleport stands.
+                if (Time.realtimeSinceStartup < _islandGraceUntil) return true;
 
                 float dist = Vector3.Distance(Body.Of(me), __1);
                 // Moves shorter than AnchorMinDistance are never refused or reported.

@@ -201,7 +201,7 @@ internal static class Guard
         if (!Rules.Enabled(v.Rule)) return true;     // rules can be switched off one at a time
         var action = Policy.For(Plugin.CurrentLevel, v.Confidence);
         // While holding fire, anything short of certain is only logged.
-        bool held = Safety.HoldFire && v.Confidence != Confidence.Certain;
+        bool held = Safety.Holds(Safety.HoldFire, v.Confidence);
         if (held) action = Action.Log;
         // Block and Remove refuse the call unless the rule is on Enforcement/NotRefused. Log,
         // including the holding-fire downgrade above, lets it through and only writes it down.
@@ -212,15 +212,15 @@ internal static class Guard
         string senderName = Sender.NameOf(conn);
         Rollback.NoteOffence(key);
         Summary.Note(key, senderName, v, block);
-        AutoTroll.Consider(conn, key, senderName, v);
         Troll.Reacted(key, senderName, v.Rule);
-        // A throttled finding has already reached Safety, Rollback, Summary and the troll hooks.
+        // A throttled finding has already reached Safety, Rollback, Summary and the troll reaction.
         // It skips the logbook, evidence, announcement, answer, attack and removal steps, but the
         // call is still refused when block is set. Symptoms only count toward an attack pattern
         // once they get past this line.
         if (!Throttle.ShouldReport(key, senderName, v)) return !block;
 
         var entry = Logbook.Record(conn, rpc, v, block);
+        AutoTroll.Consider(conn, key, senderName, v);
         if (v.Confidence == Confidence.Certain)
         {
             Evidence.Capture(entry);
@@ -231,7 +231,7 @@ internal static class Guard
 
         // An attack goes straight to Repel and returns before ConsiderRemoval, so the strike
         // threshold, Safety.MayRemove and AutoKick never apply to it.
-        if (Attack(v)) { Repel(conn, v); return !block; }
+        if (Attack(conn, v)) { Repel(conn, v); return !block; }
 
         if (action == Action.Remove) ConsiderRemoval(conn);
         return !block;
@@ -269,7 +269,7 @@ internal static class Guard
         catch (Exception e) { Plugin.Log.LogError($"[Fishwarden] could not remove them: {e.Message}"); }
     }
 
-    private static bool Attack(Verdict v)
+    private static bool Attack(NetworkConnection conn, Verdict v)
     {
         if (v.Rule is null) return false;
         if (Attacks.Contains(v.Rule)) return true;
@@ -281,9 +281,7 @@ internal static class Guard
         // expires opens a new 60-second window and clears everyone's counts. Example: a symptom at
         // rt=100 sets the end to 160, and only symptoms before 160 add up toward PatternNeeded.
         if (rt >= _symptomWindow) { _symptomWindow = rt + 60f; _symptoms.Clear(); }
-        // Attack is not given a connection, so it keys on the sender of the packet being read, not
-        // on the conn passed to Apply.
-        ulong k = Sender.KeyOf(Sender.Current);
+        ulong k = Sender.KeyOf(conn);
         _symptoms.TryGetValue(k, out int n);
         n++; _symptoms[k] = n;
         if (n < PatternNeeded) return false;

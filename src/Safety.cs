@@ -133,6 +133,9 @@ internal static class Safety
     /// </summary>
     public static bool HoldFire => _tripped || (InWarmup && Plugin.WarmupMinutes.Value > 0);
 
+    /// <summary>While holding fire, anything short of certain is only logged.</summary>
+    public static bool Holds(bool holdFire, Confidence c) => holdFire && c != Confidence.Certain;
+
     /// <summary>Record a sighting for the rule storm and the breaker.</summary>
     public static void Saw(ulong key, Confidence c, string rule = null)
     {

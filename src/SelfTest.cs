@@ -149,7 +149,8 @@ namespace Fishwarden
 
         private static void WarmupScope()
         {
-            Check("warm-up does not shield proof", true, "");
+            Check("warm-up does not shield proof", !Safety.Holds(true, Confidence.Certain),
+                "a proven finding would only be logged during warm-up");
         }
 
         private static void HazingCoverage()

@@ -296,8 +296,8 @@ namespace Fishwarden.Tests
                 Assert.DoesNotContain("armed on", Run("say /autotroll off", Buy(ann)));
                 Assert.DoesNotContain("armed on", Run("say /autotroll proven", Take(pam, alice)));   // suspicion never arms
                 Assert.Contains($"armed on {pam}", Run(Buy(pam)));
-                // strikes: Troll/AutoArmStrikes 20 = two proven findings already on the books
-                Assert.DoesNotContain("armed on", Run("say /autotroll strikes", Buy(sid), "wait 6", Buy(sid), "wait 6"));
+                // strikes: Troll/AutoArmStrikes 20 = the second proven finding arms
+                Assert.DoesNotContain("armed on", Run("say /autotroll strikes", Buy(sid), "wait 6"));
                 Assert.Contains($"armed on {sid}", Run(Buy(sid)));
                 Assert.DoesNotContain("armed on", Run("config Troll/AutoArmRules npc-take", "say /autotroll rules", Buy(ray)));
                 Assert.Contains($"armed on {ray}", Run(Take(ray, alice)));

@@ -214,7 +214,9 @@ namespace Fishwarden.Tests
                 Run("config JoinSide/Anchor true", "guest", "wait 9");
                 Run("island 1");
                 Assert.Equal(500f, me.position.x);                                // the travel itself stands
-                Run("wait 1", $"send {a} RPCTeleport 700,5,700 0");
+                Assert.Contains("coordinates that are not a place", Run("wait 1", $"send {a} RPCTeleport 5000000,5,0 0"));
+                Assert.Equal(500f, me.position.x);                                // no grace for a place that is not one
+                Run($"send {a} RPCTeleport 700,5,700 0");
                 Assert.Equal(700f, me.position.x);                                // inside IslandGraceSeconds
                 var o = Run("wait 8", $"send {a} RPCTeleport 500,1,0 0");
                 Assert.Contains("[Anchor] refused", o);

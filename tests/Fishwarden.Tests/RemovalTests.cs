@@ -95,6 +95,23 @@ namespace Fishwarden.Tests
             Assert.Null(P(a));
         }, "Guard/SecondsBetweenRepeatReports 0");
 
+        [Fact]
+        public void Crash_symptoms_count_per_player() => With(() =>
+        {
+            string eve = Join("Eve"), bob = Join("Bob");
+            ulong id = P(eve).SteamID;
+            Run("wait 61");                                        // a fresh symptom window
+            for (int i = 0; i < 4; i++) Run($"spawn {eve} 9,0,0", $"spawn {bob} 9,0,0", "wait 1.1");   // one report a second each
+            Assert.NotNull(P(eve));
+            Assert.NotNull(P(bob));
+            var said = "";
+            for (int i = 0; i < 4; i++) said += Run($"spawn {eve} 9,0,0", "wait 1.1");
+            Assert.Contains("8 of 'crash-packet' from one player inside a minute", said);
+            Assert.Null(P(eve));
+            Assert.NotNull(P(bob));
+            Assert.Contains(id + "|", Wall);
+        }, "Guard/BlockCrashPackets false", "Guard/SecondsBetweenRepeatReports 0");
+
         // ------------------------------------------------------------------ C2
 
         [Fact]
