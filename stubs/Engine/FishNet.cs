@@ -174,6 +174,35 @@ namespace FishNet.Managing.Logging
 namespace FishNet.Transporting
 {
     public enum Channel : byte { Reliable = 0, Unreliable = 1 }
+
+    // This machine's calls to its own server: sent now, read after the packet being read, else at the frame's
+    // start or end (EngineLoop.Frame), in the order sent.
+    public static class LocalTransport
+    {
+        static readonly Queue<Action> _sent = new Queue<Action>();
+        static int _reading;
+
+        public static void Send(Action read) => _sent.Enqueue(read);
+
+        // Reads one packet; what was sent while it was read is read after it.
+        public static void Read(Action packet)
+        {
+            _reading++;
+            try { packet(); }
+            finally { _reading--; Iterate(); }
+        }
+
+        public static void Iterate()
+        {
+            while (_reading == 0 && _sent.Count > 0)
+            {
+                _reading++;
+                try { _sent.Dequeue()(); }
+                catch (Exception e) { Debug.LogError(e); }
+                finally { _reading--; }
+            }
+        }
+    }
 }
 
 namespace FishNet.Serializing

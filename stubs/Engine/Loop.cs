@@ -55,6 +55,7 @@ namespace UnityEngine
         {
             Time.Advance(dt);
             FishNet.Connection.NetworkConnection.Dropped();
+            FishNet.Transporting.LocalTransport.Iterate();
             Input.BeginFrame();
             var live = Object.Live.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled).ToList();
             foreach (var b in live) if (b.isActiveAndEnabled && !b._started) { b._started = true; if (b.Call("Start") is IEnumerator e) b.StartCoroutine(e); }
@@ -70,6 +71,7 @@ namespace UnityEngine
                 if (c.Ready) c.Step();
             }
             Coroutines.RemoveAll(c => c.Done);
+            FishNet.Transporting.LocalTransport.Iterate();
             Input.EndFrame();
         }
 

@@ -16,14 +16,18 @@ public static class Net
 
     /// <summary>Delivers one RPC packet, sent by connection <paramref name="from"/>, to <paramref name="target"/>'s
     /// generated reader. <paramref name="args"/> are the packet's values in the logic's order, minus the
-    /// NetworkConnection slot the reader fills with <paramref name="from"/>. Exceptions propagate unwrapped.</summary>
+    /// NetworkConnection slot the reader fills with <paramref name="from"/>. Exceptions propagate unwrapped. This machine's
+    /// own calls sent while it is read are read after it.</summary>
     public static void Deliver(NetworkBehaviour target, string rpc, NetworkConnection from, params object[] args)
     {
         if (target == null) throw new ArgumentNullException(nameof(target));
         var reader = Find(target.GetType(), "RpcReader", rpc)
             ?? throw new MissingMethodException(target.GetType().Name, "RpcReader___" + rpc + "___*");
-        try { reader.Invoke(target, new object[] { Pack(args ?? new object[] { null }), Channel.Reliable, from }); }
-        catch (TargetInvocationException e) when (e.InnerException != null) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+        LocalTransport.Read(() =>
+        {
+            try { reader.Invoke(target, new object[] { Pack(args ?? new object[] { null }), Channel.Reliable, from }); }
+            catch (TargetInvocationException e) when (e.InnerException != null) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+        });
     }
 
     /// <summary>The generated logic method of an RPC (its parameters say what a packet holds), or null.</summary>

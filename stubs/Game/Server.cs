@@ -11,7 +11,7 @@ using UnityEngine;
 using static System.Runtime.CompilerServices.MethodImplOptions;
 
 /// <summary>
-/// The lobby's server object. Each RPC X has a public X(args) (a call from this machine), a reader
+/// The lobby's server object. Each RPC X has a public X(args) (a call from this machine, read later: LocalTransport), a reader
 /// RpcReader___X___n(PooledReader, Channel, NetworkConnection) and a logic RpcLogic___X___n(args) that
 /// does the plain effect. Clients' packets arrive through Net.Deliver.
 /// </summary>
@@ -38,8 +38,8 @@ public class Server : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     public void SpawnPlayer(ulong steamId, string steamName, Vector3 position, Quaternion rotation, int version, byte colour,
         byte face, byte voice, bool mic, bool afk, byte hat, byte outfit, byte accessory, int level)
-        => RpcReader___SpawnPlayer___1(Pack(steamId, steamName, position, rotation, version, colour, face, voice, mic, afk,
-            hat, outfit, accessory, level), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___SpawnPlayer___1(Pack(steamId, steamName, position, rotation, version, colour, face, voice, mic, afk,
+            hat, outfit, accessory, level), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___SpawnPlayer___1(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___SpawnPlayer___1(r.Read<ulong>(), r.Read<string>(), r.Read<Vector3>(), r.Read<Quaternion>(), r.Read<int>(),
@@ -68,7 +68,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void UpdatePlayerPosRot(Player p, Vector3 position, Quaternion rotation)
-        => RpcReader___UpdatePlayerPosRot___2(Pack(p, position, rotation), Channel.Unreliable, Me);
+        => LocalTransport.Send(() => RpcReader___UpdatePlayerPosRot___2(Pack(p, position, rotation), Channel.Unreliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___UpdatePlayerPosRot___2(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___UpdatePlayerPosRot___2(r.Read<Player>(), r.Read<Vector3>(), r.Read<Quaternion>());
@@ -82,7 +82,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void TeleportPlayer(Player p, Vector3 position, float rotation)
-        => RpcReader___TeleportPlayer___3(Pack(p, position, rotation), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___TeleportPlayer___3(Pack(p, position, rotation), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___TeleportPlayer___3(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___TeleportPlayer___3(r.Read<Player>(), r.Read<Vector3>(), r.Read<float>());
@@ -96,7 +96,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void RespawnPlayer(Player p, Vector3 position, Quaternion rotation)
-        => RpcReader___RespawnPlayer___4(Pack(p, position, rotation), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___RespawnPlayer___4(Pack(p, position, rotation), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___RespawnPlayer___4(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___RespawnPlayer___4(r.Read<Player>(), r.Read<Vector3>(), r.Read<Quaternion>());
@@ -112,7 +112,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void ResurrectPlayer(Player p, DeadPlayer body)
-        => RpcReader___ResurrectPlayer___5(Pack(p, body), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___ResurrectPlayer___5(Pack(p, body), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___ResurrectPlayer___5(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___ResurrectPlayer___5(r.Read<Player>(), r.Read<DeadPlayer>());
@@ -127,7 +127,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void SendFinishGame() => RpcReader___SendFinishGame___6(Pack(), Channel.Reliable, Me);
+    public void SendFinishGame() => LocalTransport.Send(() => RpcReader___SendFinishGame___6(Pack(), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___SendFinishGame___6(PooledReader r, Channel channel, NetworkConnection conn) => RpcLogic___SendFinishGame___6();
     /// <summary>Ends the run for the whole lobby.</summary>
@@ -142,7 +142,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void HitPlayer(Player victim, int damage, Vector3 force, Vector3 point, byte kind, Player attacker)
-        => RpcReader___HitPlayer___7(Pack(victim, damage, force, point, kind, attacker), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___HitPlayer___7(Pack(victim, damage, force, point, kind, attacker), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___HitPlayer___7(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___HitPlayer___7(r.Read<Player>(), r.Read<int>(), r.Read<Vector3>(), r.Read<Vector3>(), r.Read<byte>(), r.Read<Player>());
@@ -152,7 +152,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void HitCreature(Creature creature, Player attacker, int damage, Vector3 hitPoint, Vector3 force)
-        => RpcReader___HitCreature___8(Pack(creature, attacker, damage, hitPoint, force), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___HitCreature___8(Pack(creature, attacker, damage, hitPoint, force), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___HitCreature___8(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___HitCreature___8(r.Read<Creature>(), r.Read<Player>(), r.Read<int>(), r.Read<Vector3>(), r.Read<Vector3>());
@@ -164,7 +164,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void MeleeAttack(Melee melee, Transform target, bool charged, Vector3 force)
-        => RpcReader___MeleeAttack___9(Pack(melee, target, charged, force), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___MeleeAttack___9(Pack(melee, target, charged, force), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___MeleeAttack___9(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___MeleeAttack___9(r.Read<Melee>(), r.Read<Transform>(), r.Read<bool>(), r.Read<Vector3>());
@@ -179,7 +179,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void Punch(Player puncher, Transform target, bool heavy, Vector3 force)
-        => RpcReader___Punch___10(Pack(puncher, target, heavy, force), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___Punch___10(Pack(puncher, target, heavy, force), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___Punch___10(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___Punch___10(r.Read<Player>(), r.Read<Transform>(), r.Read<bool>(), r.Read<Vector3>());
@@ -192,7 +192,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void ActivateExplosive(Explosive explosive, uint tick, bool thrown, bool impact, Player activator)
-        => RpcReader___ActivateExplosive___11(Pack(explosive, tick, thrown, impact, activator), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___ActivateExplosive___11(Pack(explosive, tick, thrown, impact, activator), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___ActivateExplosive___11(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___ActivateExplosive___11(r.Read<Explosive>(), r.Read<uint>(), r.Read<bool>(), r.Read<bool>(), r.Read<Player>());
@@ -206,7 +206,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void AddProjectile(Player shooter, WeaponInfo info, uint tick, uint id, Vector3 position, Vector3 direction)
-        => RpcReader___AddProjectile___12(Pack(shooter, info, tick, id, position, direction), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___AddProjectile___12(Pack(shooter, info, tick, id, position, direction), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___AddProjectile___12(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___AddProjectile___12(r.Read<Player>(), r.Read<WeaponInfo>(), r.Read<uint>(), r.Read<uint>(), r.Read<Vector3>(), r.Read<Vector3>());
@@ -221,7 +221,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void AddProjectiles(Player shooter, WeaponInfo info, uint tick, uint firstId, Vector3 position, Vector3[] directions)
-        => RpcReader___AddProjectiles___13(Pack(shooter, info, tick, firstId, position, directions), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___AddProjectiles___13(Pack(shooter, info, tick, firstId, position, directions), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___AddProjectiles___13(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___AddProjectiles___13(r.Read<Player>(), r.Read<WeaponInfo>(), r.Read<uint>(), r.Read<uint>(), r.Read<Vector3>(), r.Read<Vector3[]>());
@@ -235,7 +235,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void ProjectileHitDynamic(uint id) => RpcReader___ProjectileHitDynamic___14(Pack(id), Channel.Reliable, Me);
+    public void ProjectileHitDynamic(uint id) => LocalTransport.Send(() => RpcReader___ProjectileHitDynamic___14(Pack(id), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___ProjectileHitDynamic___14(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___ProjectileHitDynamic___14(conn, r.Read<uint>());
@@ -246,7 +246,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void ReloadWeapon(Weapon weapon) => RpcReader___ReloadWeapon___15(Pack(weapon), Channel.Reliable, Me);
+    public void ReloadWeapon(Weapon weapon) => LocalTransport.Send(() => RpcReader___ReloadWeapon___15(Pack(weapon), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___ReloadWeapon___15(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___ReloadWeapon___15(r.Read<Weapon>());
@@ -260,7 +260,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void BuyItem(byte itemId, Player buyer, Item inHand, Vector3 position, Quaternion rotation, bool free)
-        => RpcReader___BuyItem___16(Pack(itemId, buyer, inHand, position, rotation, free), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___BuyItem___16(Pack(itemId, buyer, inHand, position, rotation, free), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___BuyItem___16(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___BuyItem___16(r.Read<byte>(), r.Read<Player>(), r.Read<Item>(), r.Read<Vector3>(), r.Read<Quaternion>(), r.Read<bool>());
@@ -278,7 +278,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void SetItemMultiplier(Item item, float multiplier)
-        => RpcReader___SetItemMultiplier___17(Pack(item, multiplier), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___SetItemMultiplier___17(Pack(item, multiplier), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___SetItemMultiplier___17(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___SetItemMultiplier___17(r.Read<Item>(), r.Read<float>());
@@ -289,7 +289,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void BuyBait(Player p, byte bait, int amount) => RpcReader___BuyBait___18(Pack(p, bait, amount), Channel.Reliable, Me);
+    public void BuyBait(Player p, byte bait, int amount) => LocalTransport.Send(() => RpcReader___BuyBait___18(Pack(p, bait, amount), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___BuyBait___18(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___BuyBait___18(r.Read<Player>(), r.Read<byte>(), r.Read<int>());
@@ -302,7 +302,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void BuyBoatMotor(Player p, byte motor, int price) => RpcReader___BuyBoatMotor___19(Pack(p, motor, price), Channel.Reliable, Me);
+    public void BuyBoatMotor(Player p, byte motor, int price) => LocalTransport.Send(() => RpcReader___BuyBoatMotor___19(Pack(p, motor, price), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___BuyBoatMotor___19(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___BuyBoatMotor___19(r.Read<Player>(), r.Read<byte>(), r.Read<int>());
@@ -314,7 +314,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void BuyBoatRadar(Player p, int price) => RpcReader___BuyBoatRadar___20(Pack(p, price), Channel.Reliable, Me);
+    public void BuyBoatRadar(Player p, int price) => LocalTransport.Send(() => RpcReader___BuyBoatRadar___20(Pack(p, price), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___BuyBoatRadar___20(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___BuyBoatRadar___20(r.Read<Player>(), r.Read<int>());
@@ -326,7 +326,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void BuyAttachment(Weapon weapon, byte attachment) => RpcReader___BuyAttachment___21(Pack(weapon, attachment), Channel.Reliable, Me);
+    public void BuyAttachment(Weapon weapon, byte attachment) => LocalTransport.Send(() => RpcReader___BuyAttachment___21(Pack(weapon, attachment), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___BuyAttachment___21(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___BuyAttachment___21(r.Read<Weapon>(), r.Read<byte>());
@@ -337,7 +337,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void BuyBulletUpgrade(Weapon weapon) => RpcReader___BuyBulletUpgrade___22(Pack(weapon), Channel.Reliable, Me);
+    public void BuyBulletUpgrade(Weapon weapon) => LocalTransport.Send(() => RpcReader___BuyBulletUpgrade___22(Pack(weapon), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___BuyBulletUpgrade___22(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___BuyBulletUpgrade___22(r.Read<Weapon>());
@@ -348,7 +348,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void BuySharpnessUpgrade(Melee melee) => RpcReader___BuySharpnessUpgrade___23(Pack(melee), Channel.Reliable, Me);
+    public void BuySharpnessUpgrade(Melee melee) => LocalTransport.Send(() => RpcReader___BuySharpnessUpgrade___23(Pack(melee), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___BuySharpnessUpgrade___23(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___BuySharpnessUpgrade___23(r.Read<Melee>());
@@ -359,7 +359,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void PlaceBet(byte slot) => RpcReader___PlaceBet___24(Pack(slot), Channel.Reliable, Me);
+    public void PlaceBet(byte slot) => LocalTransport.Send(() => RpcReader___PlaceBet___24(Pack(slot), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___PlaceBet___24(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___PlaceBet___24(r.Read<byte>());
@@ -373,7 +373,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void DropAllItems(Player p, Vector3 position, Quaternion rotation)
-        => RpcReader___DropAllItems___25(Pack(p, position, rotation), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___DropAllItems___25(Pack(p, position, rotation), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___DropAllItems___25(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___DropAllItems___25(r.Read<Player>(), r.Read<Vector3>(), r.Read<Quaternion>());
@@ -388,7 +388,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void SetItemHolder(Item item, Player holder, Item putAway)
-        => RpcReader___SetItemHolder___26(Pack(item, holder, putAway), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___SetItemHolder___26(Pack(item, holder, putAway), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___SetItemHolder___26(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___SetItemHolder___26(r.Read<Item>(), r.Read<Player>(), r.Read<Item>());
@@ -404,7 +404,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void PutItemInInventory(Player p, Item item, byte slot)
-        => RpcReader___PutItemInInventory___27(Pack(p, item, slot), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___PutItemInInventory___27(Pack(p, item, slot), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___PutItemInInventory___27(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___PutItemInInventory___27(r.Read<Player>(), r.Read<Item>(), r.Read<byte>());
@@ -416,7 +416,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void RemoveItemFromInventory(Player p, Item item)
-        => RpcReader___RemoveItemFromInventory___28(Pack(p, item), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___RemoveItemFromInventory___28(Pack(p, item), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___RemoveItemFromInventory___28(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___RemoveItemFromInventory___28(r.Read<Player>(), r.Read<Item>());
@@ -429,7 +429,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void TakeItemFromNpc(Player p, byte itemId) => RpcReader___TakeItemFromNpc___29(Pack(p, itemId), Channel.Reliable, Me);
+    public void TakeItemFromNpc(Player p, byte itemId) => LocalTransport.Send(() => RpcReader___TakeItemFromNpc___29(Pack(p, itemId), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___TakeItemFromNpc___29(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___TakeItemFromNpc___29(r.Read<Player>(), r.Read<byte>());
@@ -443,7 +443,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UnlockPocket(Player p, byte pocket) => RpcReader___UnlockPocket___30(Pack(p, pocket), Channel.Reliable, Me);
+    public void UnlockPocket(Player p, byte pocket) => LocalTransport.Send(() => RpcReader___UnlockPocket___30(Pack(p, pocket), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___UnlockPocket___30(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___UnlockPocket___30(r.Read<Player>(), r.Read<byte>());
@@ -454,7 +454,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void HandOverItemSimulation(Item item) => RpcReader___HandOverItemSimulation___31(Pack(item), Channel.Reliable, Me);
+    public void HandOverItemSimulation(Item item) => LocalTransport.Send(() => RpcReader___HandOverItemSimulation___31(Pack(item), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___HandOverItemSimulation___31(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___HandOverItemSimulation___31(r.Read<Item>());
@@ -466,7 +466,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void SetItemSkin(Item item, byte skin) => RpcReader___SetItemSkin___32(Pack(item, skin), Channel.Reliable, Me);
+    public void SetItemSkin(Item item, byte skin) => LocalTransport.Send(() => RpcReader___SetItemSkin___32(Pack(item, skin), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___SetItemSkin___32(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___SetItemSkin___32(r.Read<Item>(), r.Read<byte>());
@@ -479,7 +479,7 @@ public class Server : NetworkBehaviour
     // ================================================================ fishing and eating
 
     [ServerRpc(RequireOwnership = false)]
-    public void ChangeBait(Player p, byte bait) => RpcReader___ChangeBait___33(Pack(p, bait), Channel.Reliable, Me);
+    public void ChangeBait(Player p, byte bait) => LocalTransport.Send(() => RpcReader___ChangeBait___33(Pack(p, bait), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___ChangeBait___33(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___ChangeBait___33(r.Read<Player>(), r.Read<byte>());
@@ -490,7 +490,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void ReleaseItemFromBait(FishingRod rod) => RpcReader___ReleaseItemFromBait___34(Pack(rod), Channel.Reliable, Me);
+    public void ReleaseItemFromBait(FishingRod rod) => LocalTransport.Send(() => RpcReader___ReleaseItemFromBait___34(Pack(rod), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___ReleaseItemFromBait___34(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___ReleaseItemFromBait___34(r.Read<FishingRod>());
@@ -505,7 +505,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void ToggleEatCreature(Player p, bool eating) => RpcReader___ToggleEatCreature___35(Pack(p, eating), Channel.Reliable, Me);
+    public void ToggleEatCreature(Player p, bool eating) => LocalTransport.Send(() => RpcReader___ToggleEatCreature___35(Pack(p, eating), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___ToggleEatCreature___35(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___ToggleEatCreature___35(r.Read<Player>(), r.Read<bool>());
@@ -517,7 +517,7 @@ public class Server : NetworkBehaviour
 
     [ServerRpc(RequireOwnership = false)]
     public void FinishEatingCreature(Creature creature, Player p)
-        => RpcReader___FinishEatingCreature___36(Pack(creature, p), Channel.Reliable, Me);
+        => LocalTransport.Send(() => RpcReader___FinishEatingCreature___36(Pack(creature, p), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___FinishEatingCreature___36(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___FinishEatingCreature___36(r.Read<Creature>(), r.Read<Player>());
@@ -536,7 +536,7 @@ public class Server : NetworkBehaviour
     // ================================================================ boat
 
     [ServerRpc(RequireOwnership = false)]
-    public void SetDriver(Player p) => RpcReader___SetDriver___37(Pack(p), Channel.Reliable, Me);
+    public void SetDriver(Player p) => LocalTransport.Send(() => RpcReader___SetDriver___37(Pack(p), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___SetDriver___37(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___SetDriver___37(r.Read<Player>());
@@ -548,7 +548,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void SetBoatSkin(byte skin) => RpcReader___SetBoatSkin___38(Pack(skin), Channel.Reliable, Me);
+    public void SetBoatSkin(byte skin) => LocalTransport.Send(() => RpcReader___SetBoatSkin___38(Pack(skin), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___SetBoatSkin___38(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___SetBoatSkin___38(r.Read<byte>());
@@ -562,7 +562,7 @@ public class Server : NetworkBehaviour
     // ================================================================ chat and the unguarded ones
 
     [ServerRpc(RequireOwnership = false)]
-    public void SendChatMessage(ulong steamId, string text) => RpcReader___SendChatMessage___39(Pack(steamId, text), Channel.Reliable, Me);
+    public void SendChatMessage(ulong steamId, string text) => LocalTransport.Send(() => RpcReader___SendChatMessage___39(Pack(steamId, text), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___SendChatMessage___39(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___SendChatMessage___39(r.Read<ulong>(), r.Read<string>());
@@ -575,7 +575,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void SetIsAfk(Player p, bool afk) => RpcReader___SetIsAfk___41(Pack(p, afk), Channel.Reliable, Me);
+    public void SetIsAfk(Player p, bool afk) => LocalTransport.Send(() => RpcReader___SetIsAfk___41(Pack(p, afk), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___SetIsAfk___41(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___SetIsAfk___41(r.Read<Player>(), r.Read<bool>());
@@ -586,7 +586,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void SelectInvSlot(Player p, byte slot) => RpcReader___SelectInvSlot___42(Pack(p, slot), Channel.Reliable, Me);
+    public void SelectInvSlot(Player p, byte slot) => LocalTransport.Send(() => RpcReader___SelectInvSlot___42(Pack(p, slot), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___SelectInvSlot___42(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___SelectInvSlot___42(r.Read<Player>(), r.Read<byte>());
@@ -599,7 +599,7 @@ public class Server : NetworkBehaviour
     // A client relaying where a physics item it simulates is; FishNet hands the logic the caller's connection.
     [ServerRpc(RequireOwnership = false)]
     public void UpdateItemPosRot(Item item, Vector3 position, Quaternion rotation)
-        => RpcReader___UpdateItemPosRot___43(Pack(item, position, rotation), Channel.Unreliable, Me);
+        => LocalTransport.Send(() => RpcReader___UpdateItemPosRot___43(Pack(item, position, rotation), Channel.Unreliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___UpdateItemPosRot___43(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___UpdateItemPosRot___43(r.Read<Item>(), r.Read<Vector3>(), r.Read<Quaternion>(), conn);
@@ -612,7 +612,7 @@ public class Server : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void SellItem(Item item) => RpcReader___SellItem___44(Pack(item), Channel.Reliable, Me);
+    public void SellItem(Item item) => LocalTransport.Send(() => RpcReader___SellItem___44(Pack(item), Channel.Reliable, Me));
     [MethodImpl(NoInlining)]
     private void RpcReader___SellItem___44(PooledReader r, Channel channel, NetworkConnection conn)
         => RpcLogic___SellItem___44(r.Read<Item>());

@@ -41,6 +41,14 @@ namespace Fishwarden.Tests
             Assert.Contains("kicked: Fishwarden", said);
             Assert.Null(P(a));
             Assert.Contains(id + "|", Wall);
+
+            // The host's own announcement of the worth-inflation is read after the packet, which still names its sender.
+            var b = Join("Inf");
+            id = P(b).SteamID;
+            said = Run($"send {b} SetItemMultiplier #1 Infinity");
+            Assert.Contains($"[CERTAIN bad-numbers]  {b}  SetItemMultiplier", said);
+            Assert.Null(P(b));
+            Assert.Contains(id + "|", Wall);
         });
 
         [Fact]

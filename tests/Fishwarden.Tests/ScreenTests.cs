@@ -102,6 +102,7 @@ namespace Fishwarden.Tests
             {
                 string open = Run("key F4", "wait 0.2");
                 Assert.Contains("[Audit] ---- console layout ----", open);
+                Assert.DoesNotContain("Fishwarden_Canvas/EndersGambit: no size", open);
                 string warden = Run("screen");
                 Assert.Contains("[screen] WHO IS HERE", warden);
                 Assert.Contains($"[screen] {bob}   10", warden);
