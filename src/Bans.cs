@@ -18,9 +18,9 @@ namespace Fishwarden
 
             /// <summary>
             /// Reason goes last so pipes inside it survive Parse. A pipe in Name would shift the
-            /// fields.
+            /// fields, so it is written as '/'.
             /// </summary>
-            public string Line => $"{SteamId}|{When:yyyy-MM-dd HH:mm:ss}|{Name}|{Reason}";
+            public string Line => $"{SteamId}|{When:yyyy-MM-dd HH:mm:ss}|{Name?.Replace('|', '/')}|{Reason}";
 
             public static Record Parse(string line)
             {

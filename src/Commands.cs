@@ -353,14 +353,16 @@ namespace Fishwarden
             // "/mute <player> <category>" - categories are the values of MuteLines.Reason
             var reason = MuteLines.Reason.General;
             var words = arg ?? "";
-            // The category is taken from the last word. If it is not a known category, the whole
-            // text is kept as the player name, so names with spaces still work.
+            // The category is taken from the last word. If it is not a known category's name (a
+            // number is not one), the whole text is kept as the player name, so names with spaces
+            // still work.
             int sp = words.LastIndexOf(' ');
             if (sp > 0)
             {
                 var head = words.Substring(sp + 1);
                 MuteLines.Reason parsed;
-                if (Enum.TryParse(head, true, out parsed))
+                if (Enum.GetNames(typeof(MuteLines.Reason)).Contains(head, StringComparer.OrdinalIgnoreCase)
+                    && Enum.TryParse(head, true, out parsed))
                 {
                     reason = parsed;
                     words = words.Substring(0, sp);
@@ -454,9 +456,9 @@ namespace Fishwarden
             if (exact.Count > 1) { Ambiguous(exact); return null; }
 
             // The match works in both directions: the query may be part of the name, or the name
-            // part of the query. The n.Length > 0 check is needed because an empty cleaned name is
-            // contained in every query and would otherwise match every search.
-            var hits = others.Where(p => { var n = Clean(p.SteamName); return n.Length > 0 && (n.Contains(q) || q.Contains(n)); }).ToList();
+            // part of the query. The Length > 0 checks are needed because an empty cleaned name or
+            // query is contained in every other one and would otherwise match every search.
+            var hits = others.Where(p => { var n = Clean(p.SteamName); return n.Length > 0 && q.Length > 0 && (n.Contains(q) || q.Contains(n)); }).ToList();
             // A loose match is echoed back so the host can see who was actually picked.
             if (hits.Count == 1) { Say("(matched \"" + query + "\" to " + hits[0].SteamName + ")"); return hits[0]; }
             if (hits.Count > 1) { Ambiguous(hits); return null; }

@@ -575,9 +575,9 @@ namespace Fishwarden
                     // the reflection lookup isn't repeated every frame.
                     _rigOwner = __instance;
                     _rig = Traverse.Create(__instance).Field("_rig");
-                    // Reset together with the owner so a new body gets its gravity back when
-                    // flight ends.
-                    _hadGravity = true;
+                    // Reset together with the owner, so a new body's own gravity is what is
+                    // recorded below and given back when flight ends.
+                    _hadGravity = false;
                 }
 
                 // A missing or null "_rig" field leaves movement untouched instead of throwing.
@@ -627,8 +627,8 @@ namespace Fishwarden
         {
             Flying = !Flying;
             // Gravity is restored only on the way out of flight. Turning it on changes nothing
-            // until the next Move call.
-            if (!Flying) RestoreGravity();
+            // until the next Move call, which records whether the body had gravity.
+            if (!Flying) RestoreGravity(); else _hadGravity = false;
             return Flying
                 ? "Fly on. WASD to move, Space up, Ctrl down, Shift to go faster."
                 : "Fly off.";

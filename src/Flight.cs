@@ -114,8 +114,9 @@ namespace Fishwarden
                         Guard.Report(conn, "Movement", Verdict.Certain("noclip",
                             string.Format("moved through solid geometry {0} times", n)));
 
-                        // Move them back to the last place they were certain about.
-                        if (Plugin.PutFlyersDown.Value && Plugin.CurrentLevel > 0) PutDown(p, t, conn);
+                        // Move them back to the last place they were certain about. PutDown starts
+                        // the next segment where it put them, so this sample's spot is not kept.
+                        if (Plugin.PutFlyersDown.Value && Plugin.CurrentLevel > 0) { PutDown(p, t, conn); return; }
                     }
                 }
             }
@@ -170,6 +171,9 @@ namespace Fishwarden
                         + "s, height steady within " + wobble.ToString("0.00")
                         + "m - not swimming, not grounded, no boat"));
                     if (Plugin.PutFlyersDown.Value && Plugin.CurrentLevel > 0) PutDown(p, t, conn);
+                    if (t.Corrections == Plugin.CorrectionsBeforeProof.Value)
+                        Guard.Report(conn, "Movement", Verdict.Certain("persistent-flight",
+                            "put back on the ground " + t.Corrections + " times and still flying"));
                     // Returning keeps the same sample from also being reported as flight.
                     return;
                 }
@@ -203,7 +207,7 @@ namespace Fishwarden
             if (Plugin.PutFlyersDown.Value && Plugin.CurrentLevel > 0) PutDown(p, t, conn);
 
             // Compared with ==, so this fires once per track, when the count reaches the setting
-            // exactly. Water-walking corrections count towards it too.
+            // exactly. Water-walking corrections count towards it too, and check it as well.
             if (t.Corrections == Plugin.CorrectionsBeforeProof.Value)
             {
                 Guard.Report(conn, "Movement", Verdict.Certain("persistent-flight",
@@ -223,6 +227,7 @@ namespace Fishwarden
             try
             {
                 Server.Instance.TeleportPlayer(p, to, 0f);
+                t.LastPos = to;
                 Plugin.Log.LogInfo("[Flight] put " + Sender.NameOf(conn) + " back on the ground "
                     + "(correction #" + t.Corrections + ")");
             }

@@ -252,8 +252,8 @@ namespace Fishwarden
             Plugin.Log.LogInfo("[Audit]   controls: " + works + " clickable, " + blocked
                 + " blocked, " + off + " off-screen (scroll to reach), " + inactive + " inactive.");
 
-            // Raised only when nothing tested was clickable; blocked controls do not prevent it.
-            if (off > 0 && works == 0)
+            // Raised only when every control reached was off-screen: none clickable, none blocked.
+            if (off > 0 && works == 0 && blocked == 0)
                 faults.Add("every control is off-screen - the sheet is built but "
                     + "none of it can be reached where it is parked.");
         }

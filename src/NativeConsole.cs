@@ -77,6 +77,11 @@ namespace Fishwarden
         /// -1 never equals a real player count, so the first comparison always differs.
         /// </summary>
         private static int _builtPlayers = -1;
+        /// <summary>
+        /// Findings logged, cases open and whether the safety tripped, as of the last rebuild.
+        /// </summary>
+        private static (int, int, bool) _builtState;
+        private static (int, int, bool) Seen => (Logbook.Entries.Count, Cases.PendingCount, Safety.Tripped);
 
         /// <summary>
         /// Set by every click. The rebuild waits for the next Tick instead of running inside the
@@ -365,10 +370,11 @@ namespace Fishwarden
                 return;
             }
             if (Time.realtimeSinceStartup < _nextRefresh) return;
-            // Otherwise only the dossier and title are refreshed, at most once a second, and
-            // nothing is torn down.
+            // Otherwise, at most once a second, the dossier and title are refreshed, and the
+            // whole sheet is rebuilt only when the guard logged a finding, a case opened or closed,
+            // or the safety changed since the last rebuild (the rail and strike counts show those).
             _nextRefresh = Time.realtimeSinceStartup + 1f;
-            Refresh(false);
+            Refresh(!Seen.Equals(_builtState));
         }
 
         private static void Refresh(bool rebuild)
@@ -379,6 +385,7 @@ namespace Fishwarden
             {
                 _builtFor = _selected;
                 _builtPlayers = players.Count;
+                _builtState = Seen;
 
                 // Where every scroll list was, captured BEFORE anything is
                 // torn down: read afterwards a destroyed list reports 0. A

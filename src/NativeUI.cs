@@ -36,9 +36,10 @@ namespace Fishwarden {
 
         // Finds a menu button to copy and a canvas to measure against; Problem says why not when it fails.
         public static bool Prepare() {
-            // The templates are found once. Until Prepare succeeds, every builder calls it again,
-            // and a thrown exception leaves Available false so the next call retries.
-            if (Available) return true;
+            // The templates are found once, and again after a scene load destroyed them. Until
+            // Prepare succeeds, every builder calls it again, and a thrown exception leaves
+            // Available false so the next call retries.
+            if (Available && _buttonTemplate != null && _canvas != null) return true;
             try {
                 var manager = UnityEngine.Object.FindAnyObjectByType<CanvasManager>();
                 if (manager == null) { Problem = "CanvasManager not in the scene yet"; return false; }

@@ -193,9 +193,9 @@ namespace Fishwarden
             sb.AppendLine("Generated " + DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
             sb.AppendLine();
             var tally = Tally();
-            // The tally holds only strikes, and Pardon removes them. A session whose offenders
-            // were all pardoned therefore also reports as clean, even with findings logged.
-            if (tally.Count == 0) { sb.AppendLine("No findings. Clean session."); return sb.ToString(); }
+            // The tally holds only strikes, and Pardon removes them, so a session whose offenders
+            // were all pardoned is clean only if nothing was logged either.
+            if (tally.Count == 0 && Entries.Count == 0) { sb.AppendLine("No findings. Clean session."); return sb.ToString(); }
             sb.AppendLine("Strikes by player:");
             foreach (var kv in tally) sb.AppendLine(string.Format("  {0,-24} {1}", Name(kv.Key), kv.Value));
             sb.AppendLine();

@@ -69,7 +69,7 @@ internal static class Rollback
             return "Only the host can do that.";
 
         var restored = _byOffender.Keys.ToList();
-        int items = 0, values = 0, revived = 0;
+        int items = 0, values = 0, revived = 0, failed = 0;
         foreach (var key in restored)
         {
             if (!_byOffender.TryGetValue(key, out var dmg)) continue;
@@ -77,13 +77,13 @@ internal static class Rollback
             foreach (var spawned in dmg.Spawned.Where(i => i != null))
             {
                 try { spawned.DestroyItem(AuthoritativeDespawnType.Destroyed); items++; }
-                catch { }
+                catch { failed++; }
             }
             // Only the multiplier goes back to 1. The item itself stays in the world.
             foreach (var item in dmg.Inflated.Where(i => i != null))
             {
                 try { Server.Instance.SetItemMultiplier(item, 1f); values++; }
-                catch { }
+                catch { failed++; }
             }
             foreach (var victim in dmg.Killed.Where(p => p != null))
             {
@@ -99,7 +99,7 @@ internal static class Rollback
                         revived++;
                     }
                 }
-                catch { }
+                catch { failed++; }
             }
         }
         // Cleared even if some undos threw, so a second restore does not retry them.
@@ -116,6 +116,7 @@ internal static class Rollback
         if (values > 0) parts.Add($"{values} inflated value(s) reset");
         if (revived > 0) parts.Add($"{revived} player(s) revived");
         if (money) parts.Add($"money back to {_sessionMoney}");
+        if (failed > 0) parts.Add($"{failed} undo(s) failed");
 
         return parts.Count > 0
             ? "Session restored: " + string.Join(", ", parts) + "."

@@ -96,9 +96,9 @@ internal static class Sanity
         n++;
         _rate[sender] = n;
 
-        // With a limit of 50, calls 1 to 49 pass. The 50th is logged, reported and dropped, and
+        // With a limit of 50, calls 1 to 50 pass. The 51st is logged, reported and dropped, and
         // every later call that second is dropped silently.
-        if (n != limit) return n > limit;     // count once - and return true every time after this
+        if (n != limit + 1) return n > limit;     // count once - and return true every time after this
 
         Blocked++;
         Plugin.Log.LogError($"[Sanity] {Sender.NameOf(sender)} is sending more than {limit} " +

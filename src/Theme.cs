@@ -82,21 +82,19 @@ namespace Fishwarden
         // One cached 1x1 texture per colour, for style backgrounds.
         public static Texture2D Solid(Color c)
         {
-            // The cache is keyed by the colour's hash code, not by the colour itself.
-            var key = c.GetHashCode();
             // A destroyed Unity texture compares equal to null, so it is rebuilt here rather than
             // handed back.
-            if (!_solids.TryGetValue(key, out var t) || t == null)
+            if (!_solids.TryGetValue(c, out var t) || t == null)
             {
                 // HideAndDontSave keeps the texture out of the hierarchy, out of saves and out of
                 // unused-asset unloading, so the cache decides its life.
                 t = new Texture2D(1, 1) { hideFlags = HideFlags.HideAndDontSave };
                 t.SetPixel(0, 0, c); t.Apply();
-                _solids[key] = t;
+                _solids[c] = t;
             }
             return t;
         }
-        private static readonly Dictionary<int, Texture2D> _solids = new Dictionary<int, Texture2D>();
+        private static readonly Dictionary<Color, Texture2D> _solids = new Dictionary<Color, Texture2D>();
 
         // A tinted capsule behind a short piece of text.
         public static void Pill(string text, Color tint)

@@ -162,6 +162,11 @@ namespace Fishwarden.Tests
             finally { Assert.Contains($"{m} can talk again.", Run($"say /mute {m}")); }
             Assert.Contains($"[chat] {m}: back", Run(frame, $"send {m} SendChatMessage {m} back"));
             Assert.Equal(1, mine.Frames);
+
+            // A number ending a name is part of the name, not a category.
+            Run("join \"Sea Bass 3\" 76561190000300003");
+            try { Assert.Contains("Sea Bass 3 has been muted for noise.", Run("say /mute Sea Bass 3")); }
+            finally { Run("say /mute Sea Bass 3", "leave \"Sea Bass 3\""); }
         }
 
         [Fact]

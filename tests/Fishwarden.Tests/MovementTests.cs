@@ -74,6 +74,8 @@ namespace Fishwarden.Tests
             Assert.Matches(Finding("CERTAIN noclip", a), o);
             Assert.Contains("moved through solid geometry 3 times", o);
             Assert.Equal(new Vector3(10, 1, 6), P(a).transform.position);   // the side she came from
+            // Being put back is no crossing: after the cooldown, two more are not yet a finding.
+            Assert.DoesNotMatch(Finding("CERTAIN noclip", a), Run(new[] { "wait 16" }.Concat(Pace(a, 10, 2)).ToArray()));
         }
 
         [Fact]
@@ -114,6 +116,11 @@ namespace Fishwarden.Tests
             Assert.Contains("back on the ground (correction #6)", o);
             Assert.Matches(Finding("CERTAIN persistent-flight", a), o);
             Assert.Contains("put back on the ground 6 times and still flying", o);
+
+            // At Watch the corrections on the water follow two for flight: the fourth is one of them.
+            string w = Joined("Pwa");
+            try { Assert.Matches(Finding("CERTAIN persistent-flight", w), Run("say /level watch", "config Movement/CorrectionsBeforeProof 4", $"move {w} 100,0.6,100", "wait 8")); }
+            finally { Run("say /level block", "config Movement/CorrectionsBeforeProof 6"); }
         }
 
         [Fact]

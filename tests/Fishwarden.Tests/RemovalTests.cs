@@ -67,9 +67,9 @@ namespace Fishwarden.Tests
             said = Run("config Guard/BlockCrashPackets false", "wait 1.1", $"spawn {a} 9,0,0");
             Assert.Contains($"[CERTAIN crash-packet]  {a}  SpawnPlayer", said);
 
-            said = Run("config Safety/RpcsPerSecond 2", "wait 1.1", $"send {a} SetBoatSkin 7", $"send {a} SetBoatSkin 8");
+            said = Run("config Safety/RpcsPerSecond 2", "wait 1.1", $"send {a} SetBoatSkin 7", $"send {a} SetBoatSkin 8", $"send {a} SetBoatSkin 9");
             Assert.Contains($"[CERTAIN packet-flood]  {a}", said);
-            Assert.Equal(7, Boat.Current.Skin);
+            Assert.Equal(8, Boat.Current.Skin);
             Assert.NotNull(P(a));
         });
 
@@ -96,9 +96,9 @@ namespace Fishwarden.Tests
         {
             var a = Join("Flood");
             Run("config Safety/RpcsPerSecond 1", "wait 61");      // a fresh symptom window
-            for (int i = 0; i < 7; i++) Run($"send {a} SetBoatSkin 1", "wait 1.05");
+            for (int i = 0; i < 7; i++) Run($"send {a} SetBoatSkin 1", $"send {a} SetBoatSkin 1", "wait 1.05");
             Assert.NotNull(P(a));
-            var said = Run($"send {a} SetBoatSkin 1");
+            var said = Run($"send {a} SetBoatSkin 1", $"send {a} SetBoatSkin 1");
             Assert.Contains("8 of 'packet-flood' from one player inside a minute", said);
             Assert.Null(P(a));
         }, "Guard/SecondsBetweenRepeatReports 0");

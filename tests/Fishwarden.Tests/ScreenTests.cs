@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Fishwarden.Tests
@@ -125,14 +126,26 @@ namespace Fishwarden.Tests
                 Run("click Fix the sinking boat");
                 Assert.True(Plugin.PruneBrokenPlayers.Value);
                 Run("click Hide the checks", "click WARDEN");
+
+                // A case the guard opens while nobody clicks reaches the rail within a second.
+                Run("say /level strict", $"send {bob} SendFinishGame", "wait 1.1");
+                Assert.Contains($"[screen] REMOVE {bob.ToUpperInvariant()}  (20)", Run("screen"));
             }
             finally
             {
                 if (Run("screen").Contains("WHO IS HERE")) Run("key F4");
-                Run("config Interface/NativeConsole false");
+                Run("config Interface/NativeConsole false", "say /level block");
             }
             Assert.DoesNotContain("WHO IS HERE", Run("screen"));
             Assert.NotNull(P(alice));
+
+            // A scene load puts new menu buttons in place of the ones the console was built from.
+            var old = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(UnityEngine.FindObjectsInactive.Include)
+                .Select(b => b.gameObject).Where(g => g.transform.parent.name == "Main Menu").ToList();
+            UnityEngine.Object.FindAnyObjectByType<CanvasManager>().SetMenu(old.Select(g => UnityEngine.Object.Instantiate(g, g.transform.parent)).ToList());
+            old.ForEach(UnityEngine.Object.Destroy);
+            try { Assert.Contains("[screen] WHO IS HERE", Run("config Interface/NativeConsole true", "key F4", "screen")); }
+            finally { Run("key F4", "config Interface/NativeConsole false"); }
         }
 
         [Fact]
