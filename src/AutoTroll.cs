@@ -103,7 +103,7 @@ namespace Fishwarden
         public static void Consider(FishNet.Connection.NetworkConnection conn, ulong key, string who, Verdict v)
         {
             var mode = Mode;
-            switch (mode) { case Trigger.Off: return; default: break; }
+            if (mode == Trigger.Off) return;
             if (!Plugin.IsHosting) return;
             // Already in troll mode returns here. This matters because Troll.Toggle below would
             // otherwise switch them back out.

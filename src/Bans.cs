@@ -38,7 +38,7 @@ namespace Fishwarden
 
         private static readonly Dictionary<ulong, Record> _banned = new();
 
-        private static string File_ => System.IO.Path.Combine(Logbook.Folder, "trophy-wall.txt");
+        private static string FilePath => System.IO.Path.Combine(Logbook.Folder, "trophy-wall.txt");
 
         public static int Count => _banned.Count;
         public static IEnumerable<Record> All => _banned.Values;
@@ -49,8 +49,8 @@ namespace Fishwarden
             _banned.Clear();
             try
             {
-                if (!System.IO.File.Exists(File_)) return;
-                foreach (var line in System.IO.File.ReadAllLines(File_))
+                if (!System.IO.File.Exists(FilePath)) return;
+                foreach (var line in System.IO.File.ReadAllLines(FilePath))
                 {
                     if (string.IsNullOrWhiteSpace(line) || line.StartsWith("#")) continue;
                     var r = Record.Parse(line.Trim());
@@ -75,7 +75,7 @@ namespace Fishwarden
                 lines.AddRange(_banned.Values.Select(r => r.Line));
                 // The whole file is rewritten from memory on each change. Only the two header
                 // lines survive as comments.
-                System.IO.File.WriteAllLines(File_, lines);
+                System.IO.File.WriteAllLines(FilePath, lines);
             }
             catch (Exception ex) { Plugin.Log.LogWarning($"[TrophyWall] could not save: {ex.Message}"); }
         }

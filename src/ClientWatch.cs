@@ -136,8 +136,8 @@ namespace Fishwarden
         public static string Readout()
         {
             if (_suspects.Count == 0) return "Fish Finder: nothing unusual seen.";
-            System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string> { "Fish Finder - what I saw from here:" };
-            foreach (System.Collections.Generic.KeyValuePair<string, int> kv in _suspects)
+            List<string> lines = new List<string> { "Fish Finder - what I saw from here:" };
+            foreach (KeyValuePair<string, int> kv in _suspects)
                 lines.Add($"  {kv.Key}: {kv.Value} anomalies");
             lines.Add("(seen as a guest - I cannot prove intent, only what my client rendered)");
             return string.Join("\n", lines);

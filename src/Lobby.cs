@@ -74,8 +74,8 @@ namespace Fishwarden
                         if (f.IsStatic) { f.SetValue(null, want); set++; }
                         else
                         {
-                            var obj = UnityEngine.Object.FindAnyObjectByType(t);
-                            if (obj != null) { f.SetValue(obj, want); set++; }
+                            var instance = UnityEngine.Object.FindAnyObjectByType(t);
+                            if (instance != null) { f.SetValue(instance, want); set++; }
                         }
                     }
                 }
@@ -122,11 +122,11 @@ namespace Fishwarden
                     {
                         var p = AccessTools.Property(t, name);
                         if (p == null || p.GetMethod == null) continue;
-                        var obj = p.GetMethod.IsStatic ? null : UnityEngine.Object.FindAnyObjectByType(t);
-                        if (!p.GetMethod.IsStatic && obj == null) continue;
+                        var instance = p.GetMethod.IsStatic ? null : UnityEngine.Object.FindAnyObjectByType(t);
+                        if (!p.GetMethod.IsStatic && instance == null) continue;
                         // The first non-null value wins. On each type, the property names are
                         // tried before the field names.
-                        var v = p.GetValue(obj, null); if (v != null) { id = v; break; }
+                        var v = p.GetValue(instance, null); if (v != null) { id = v; break; }
                     }
                     if (id != null) break;
 
@@ -135,9 +135,9 @@ namespace Fishwarden
                     {
                         var f = AccessTools.Field(t, name);
                         if (f == null) continue;
-                        var obj = f.IsStatic ? null : UnityEngine.Object.FindAnyObjectByType(t);
-                        if (!f.IsStatic && obj == null) continue;
-                        var v = f.GetValue(obj); if (v != null) { id = v; break; }
+                        var instance = f.IsStatic ? null : UnityEngine.Object.FindAnyObjectByType(t);
+                        if (!f.IsStatic && instance == null) continue;
+                        var v = f.GetValue(instance); if (v != null) { id = v; break; }
                     }
                     if (id != null) break;
                 }

@@ -71,16 +71,14 @@ namespace Fishwarden
                         : target.Reader == null ? "reader" : "logic";
                     Record(target.Critical, target.Name + ": " + which + " not found");
                 }
-                else if (AccessTools.Method(
-                    typeof(Guard),
-                    target.Prefix, null, null) == null)
+                else if (AccessTools.Method(typeof(Guard), target.Prefix) == null)
                 {
                     Record(target.Critical, target.Name + ": Guard." + target.Prefix + " missing");
                 }
                 else
                 {
-                // Counts only targets whose reader, logic and prefix all resolved.
-                Resolved++;
+                    // Counts only targets whose reader, logic and prefix all resolved.
+                    Resolved++;
                 }
             }
 

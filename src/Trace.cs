@@ -74,7 +74,7 @@ namespace Fishwarden
         /// index 2. A void prefix never stops the original, so the call always goes ahead and is
         /// only logged.
         /// </summary>
-        public static void Tap(System.Reflection.MethodBase __originalMethod, FishNet.Connection.NetworkConnection __2)
+        public static void Tap(MethodBase __originalMethod, NetworkConnection __2)
         {
             if (!Plugin.TraceUnguarded.Value) { return; }
             if (!Plugin.IsHosting) { return; }   // host-side only; a client has nothing to report
@@ -119,11 +119,11 @@ namespace Fishwarden
         public static string Summary()
         {
             if (_seen.Count == 0) { return "Trace: nothing seen on unguarded RPCs."; }
-            var sb = new List<string> { "Unguarded RPCs used this session:" };
+            var lines = new List<string> { "Unguarded RPCs used this session:" };
             // Only the 15 busiest sender:RPC pairs are listed.
             foreach (var kv in _seen.OrderByDescending(k => k.Value).Take(15))
-                sb.Add($"   {kv.Key}   x{kv.Value}");
-            return string.Join("\n", sb);
+                lines.Add($"   {kv.Key}   x{kv.Value}");
+            return string.Join("\n", lines);
         }
 
         /// <summary>
