@@ -158,13 +158,13 @@ namespace Fishwarden
                 // Content taller than the viewport by more than a pixel counts as hidden; a
                 // viewport of 400 over content of 1200 leaves 800 to scroll through.
                 float hidden = rows - view;
-                float y_now = sr.verticalNormalizedPosition;
+                float parkedAt = sr.verticalNormalizedPosition;
 
                 Plugin.Log.LogInfo("[Audit]   scroll " + Path(sr.transform)
                     + "  viewport " + view.ToString("0")
                     + "  content " + rows.ToString("0")
                     + (hidden > 1f ? "  hidden " + hidden.ToString("0") : "  fits")
-                    + "  parked at " + y_now.ToString("0.00") + " (1 = top)"
+                    + "  parked at " + parkedAt.ToString("0.00") + " (1 = top)"
                     + "  bar " + (sr.verticalScrollbar == null ? "MISSING"
                         : sr.verticalScrollbar.gameObject.activeInHierarchy ? "shown" : "hidden")
                     + "  wheel " + (sr.GetComponent<NativeScroll>() != null ? "ours" : "ScrollRect"));
@@ -178,7 +178,7 @@ namespace Fishwarden
 
                 // verticalNormalizedPosition runs from 0 at the bottom to 1 at the top, so below
                 // 0.01 with content hidden means the column opened at its bottom.
-                if (hidden > 1f && y_now < 0.01f)
+                if (hidden > 1f && parkedAt < 0.01f)
                     faults.Add(Path(sr.transform) + ": opens at the BOTTOM with "
                         + hidden.ToString("0")
                         + "px above the view - everything in this column is off the top of the screen.");
@@ -189,7 +189,7 @@ namespace Fishwarden
             // clipped edge. Counted rather than named apart from the ones that
             // fail, because on an 800-row list it is the two that fail that show
             // the fault - and a clean screen says nothing worth reading.
-            var eventSystem = UnityEngine.EventSystems.EventSystem.current;
+            var eventSystem = EventSystem.current;
             if (eventSystem == null)
             {
                 faults.Add("no EventSystem - nothing on the sheet can be clicked at all.");
@@ -200,7 +200,7 @@ namespace Fishwarden
 
             int works = 0, blocked = 0, off = 0, inactive = 0;
             int tested = 0;
-            var hits = new List<UnityEngine.EventSystems.RaycastResult>();
+            var hits = new List<RaycastResult>();
 
             foreach (var sel in root.GetComponentsInChildren<Selectable>(true))
             {
@@ -229,7 +229,7 @@ namespace Fishwarden
 
                 // hits is reused across controls and must be emptied before each cast.
                 hits.Clear();
-                var ev = new UnityEngine.EventSystems.PointerEventData(eventSystem) { position = p };
+                var ev = new PointerEventData(eventSystem) { position = p };
                 eventSystem.RaycastAll(ev, hits);
 
                 // RaycastAll sorts its results front to back, so the first hit is what a click

@@ -226,7 +226,7 @@ namespace Fishwarden
             // the tab then differs from the built one, the new page starts at the top.
             bool on = _tab == which;
             GameObject t = NativeUI.Button(_tabRow, (on ? "✓  " : "     ") + label,
-                () => { if (_tab == which) return; _tab = which; Mark(); }, new Vector2(0, 40), Vector2.zero, hint);
+                () => { if (_tab == which) return; _tab = which; Mark(); }, new Vector2(0, NativeUI.Row), Vector2.zero, hint);
             Elastic(t);
             NativeUI.Mark(t, on);
             NativeUI.Edge(t, on ? edge : Theme.EdgeIdle);
@@ -323,10 +323,9 @@ namespace Fishwarden
             Clear(_levelRow);
             foreach (Level lvl in (Level[])Enum.GetValues(typeof(Level)))
             {
-                Level mine = lvl;
                 bool on = Policy.Matches(lvl);
                 GameObject t = NativeUI.Button(_levelRow, (on ? "✓  " : "     ") + Policy.Name(lvl).ToUpperInvariant(),
-                    () => { Plugin.SetLevel(mine); Mark(); }, new Vector2(0, 40), Vector2.zero,
+                    () => { Plugin.SetLevel(lvl); Mark(); }, new Vector2(0, NativeUI.Row), Vector2.zero,
                     Policy.Explain(lvl));
                 Elastic(t);
                 NativeUI.Mark(t, on);
@@ -441,7 +440,7 @@ namespace Fishwarden
                 Plugin.Log.LogInfo("[Console] rail \"" + label + "\" -> " + (msg ?? "(no message)"));
                 Toast(msg);
                 Mark();
-            }, new Vector2(0f, 40f), Vector2.zero, hint);
+            }, new Vector2(0f, NativeUI.Row), Vector2.zero, hint);
             LayoutElement e = b.GetComponent<LayoutElement>()
                 ?? b.AddComponent<LayoutElement>();
             // The one that takes somebody out of the lobby out-widths the undo
@@ -456,7 +455,7 @@ namespace Fishwarden
         private static void BuildRail()
         {
             Clear(_railRow);
-            LayoutElement rail = ((Component)_railRow).GetComponent<LayoutElement>();
+            LayoutElement rail = _railRow.GetComponent<LayoutElement>();
 
             // Decisions first. An undo can wait a minute; somebody the guard
             // caught is somebody who gets to finish what they were doing.
@@ -501,7 +500,7 @@ namespace Fishwarden
             // move up.
             rail.preferredHeight = n == 0 ? 0f : 40f;
             rail.flexibleHeight = 0f;
-            ((Component)_railRow).gameObject.SetActive(n > 0);
+            _railRow.gameObject.SetActive(n > 0);
         }
 
         private static void BuildWardenTab(List<Player> players)
@@ -613,11 +612,10 @@ namespace Fishwarden
                 string hint = strikes == 0
                     ? p.SteamName + " has not been caught doing anything. Click to select them anyway."
                     : p.SteamName + " has " + strikes + " strikes. Click to see what they did and what you can do about it.";
-                ulong target = id;
                 // Selection is kept by Steam id, not by body, so it survives duplicates and
                 // rebuilds.
                 GameObject row = NativeUI.Button(_whoInner, label,
-                    () => { _selected = target; Mark(); }, new Vector2(0f, 40f), Vector2.zero, hint);
+                    () => { _selected = id; Mark(); }, new Vector2(0f, NativeUI.Row), Vector2.zero, hint);
                 NativeUI.Mark(row, id == _selected);
                 // The selected row keeps its selection mark. Only the others are tinted by strikes
                 // against the kick threshold.
@@ -675,7 +673,7 @@ namespace Fishwarden
                     {
                         // Strikes and name are read before the removal, and the message uses the
                         // copied name, not the player.
-                        int s; s = Logbook.Tally().TryGetValue(_selected, out s) ? s : 0;
+                        int s = Logbook.Tally().TryGetValue(_selected, out s) ? s : 0;
                         string n = p.SteamName;
                         Guard.RemoveNow(p.Owner, s, "removed by hand");
                         // The cleared selection no longer matches the built one, so the next Tick
@@ -789,8 +787,7 @@ namespace Fishwarden
             string title = "SETTINGS";
             for (int i = 0; i < _tools.Length; i++)
             {
-                ScrollRect sr;
-                Transform col = Column(_body, i == 0 ? title : "", 1f, out sr);
+                Transform col = Column(_body, i == 0 ? title : "", 1f, out _);
                 _tools[i] = NativeUI.Group(col, Theme.EdgeWarden);
                 _fill[i] = 0f;
             }
@@ -819,18 +816,16 @@ namespace Fishwarden
             if (noisy.Count > 0 || off.Count > 0)
             {
                 Section("RULES");
-                foreach (string bad in noisy)
+                foreach (string rule in noisy)
                 {
-                    string rule = bad;
                     Act(_setInner, "Stop checking " + rule,
                         "This rule has been dismissed more than once, which usually means it is catching something innocent. Switching it off stops the false alarms.",
                         () => Rules.Disable(rule) ? rule + " switched off." : rule + " was already off.");
                 }
                 foreach (string rule in off)
                 {
-                    string r = rule;
                     Act(_setInner, "Check " + rule + " again", "Switches this rule back on.",
-                        () => Rules.Enable(r) ? r + " switched back on." : r + " was already on.", true);
+                        () => Rules.Enable(rule) ? rule + " switched back on." : rule + " was already on.", true);
                 }
             }
 
@@ -958,7 +953,7 @@ namespace Fishwarden
                 _dossier.color = Theme.Faint;
                 return;
             }
-            int strikes; strikes = Logbook.Tally().TryGetValue(_selected, out strikes) ? strikes : 0;
+            int strikes = Logbook.Tally().TryGetValue(_selected, out strikes) ? strikes : 0;
             List<string> lines = Summary.LinesFor(_selected);
             string text = p.SteamName + "\n"
                 + (strikes == 0 ? "nothing against them" : strikes + " strikes, " + Summary.ProvenCount(_selected) + " proven")
@@ -998,7 +993,7 @@ namespace Fishwarden
                     Toast(ask + "  Click again to confirm.");
                     Mark();
                 }
-            }, new Vector2(0, 40), Vector2.zero, hint + "  This cannot be undone, so it asks once first.");
+            }, new Vector2(0, NativeUI.Row), Vector2.zero, hint + "  This cannot be undone, so it asks once first.");
             NativeUI.Edge(b, Theme.EdgeGrave);
             NativeUI.Back(b, armed ? Theme.RowArmed : Theme.Row);
             if (armed) NativeUI.Paint(b, Theme.Ink);
@@ -1020,7 +1015,7 @@ namespace Fishwarden
                 string msg = run();
                 Plugin.Log.LogInfo("[Console] clicked \"" + label + "\" -> " + (string.IsNullOrEmpty(msg) ? "(no message)" : msg));
                 Toast(msg); Mark();
-            }, new Vector2(0, 40), Vector2.zero, hint);
+            }, new Vector2(0, NativeUI.Row), Vector2.zero, hint);
             if (on) NativeUI.Mark(b, true);
             // Every row claims a line of its column.
             Grew(parent, 44f);
@@ -1037,10 +1032,9 @@ namespace Fishwarden
             GameObject row = Strip(parent, what, 40f);
             foreach (Action tier in (Action[])Enum.GetValues(typeof(Action)))
             {
-                Action mine = tier;
                 bool on = now == tier;
                 GameObject b = NativeUI.Button(row.transform, (on ? "✓ " : "   ") + Policy.Costs(tier),
-                    () => { set(mine); Toast(what + ": " + Policy.Costs(mine).ToLowerInvariant() + "."); Mark(); }, new Vector2(0, 40),
+                    () => { set(tier); Toast(what + ": " + Policy.Costs(tier).ToLowerInvariant() + "."); Mark(); }, new Vector2(0, NativeUI.Row),
                     Vector2.zero, hint);
                 Elastic(b);
                 NativeUI.Mark(b, on);

@@ -53,12 +53,12 @@ namespace Fishwarden
 
                 // The most common size among them is the game's body text size; the first text
                 // of that size is the one sampled.
-                var byFont = texts.Where(t => t != null && t.fontSize > 4f)
+                var commonSize = texts.Where(t => t != null && t.fontSize > 4f)
                                   .GroupBy(t => Mathf.RoundToInt(t.fontSize))
                                   .OrderByDescending(g => g.Count())
                                   .FirstOrDefault();
-                if (byFont == null) return;
-                var best = byFont.First();
+                if (commonSize == null) return;
+                var best = commonSize.First();
 
                 // Keep the size within a readable range.
                 MenuSize = Mathf.Clamp(Mathf.RoundToInt(best.fontSize), 11, 22);

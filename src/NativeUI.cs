@@ -803,7 +803,7 @@ namespace Fishwarden {
             // Both anchors stretch, so a width delta of -12 (BarWidth) makes the column 12
             // narrower than the box. Shifting it by -6 puts its left edge flush. For example, a
             // 300-wide box gets a column running from 0 to 288.
-            crt.sizeDelta = new Vector2(-12f, 0f);
+            crt.sizeDelta = new Vector2(-BarWidth, 0f);
             crt.anchoredPosition = new Vector2(-6f, 0f);             // room on the right for the scrollbar
             var vlg = content.GetComponent<VerticalLayoutGroup>();
             vlg.spacing = 4f;
