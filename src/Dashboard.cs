@@ -250,7 +250,7 @@ namespace Fishwarden
                 if (b == null) continue;
                 var prev = GUI.backgroundColor;
                 if (b.Hot) GUI.backgroundColor = new Color(0.85f, 0.42f, 0.36f);
-                if (GUILayout.Button(b.Label, GUILayout.Height(30)))
+                if (GUILayout.Button(b.Label, GUILayout.Height(Theme.RowH)))
                 {
                     // An exception from an action becomes a toast instead of breaking the window's
                     // layout for the frame.
@@ -297,7 +297,7 @@ namespace Fishwarden
             GUILayout.BeginHorizontal();
 
             // ---- LEFT: the hosting tools, and everything the guard acts on.
-            GUILayout.BeginVertical((GUIStyle)"box", GUILayout.Width(880));
+            GUILayout.BeginVertical("box", GUILayout.Width(880));
             Theme.Line("WARDEN", Theme.Accent, 15);
             GUILayout.Space(2);
 
@@ -334,7 +334,7 @@ namespace Fishwarden
             GUILayout.Space(14);
 
             // ---- RIGHT: the tweaks, kept on screen at the same time as the warden.
-            GUILayout.BeginVertical((GUIStyle)"box", GUILayout.Width(460));
+            GUILayout.BeginVertical("box", GUILayout.Width(460));
             Theme.Line("MARLOW'S TWEAKS", Theme.Accent, 15);
             GUILayout.Space(4);
             Tweaks.Draw();
@@ -380,8 +380,8 @@ namespace Fishwarden
             GUILayout.BeginVertical();
             GUILayout.Space(6);
 
-            var flown = Actions.Status();
-            if (flown.Length > 0) Theme.Pill(flown, Theme.Bad);
+            var actions = Actions.Status();
+            if (actions.Length > 0) Theme.Pill(actions, Theme.Bad);
 
             var extras = Extras.Status();
             if (extras.Length > 0) Theme.Pill(extras, Theme.Warn);
@@ -604,8 +604,8 @@ namespace Fishwarden
                 else if (strikes > 0) GUI.backgroundColor = new Color(0.9f, 0.75f, 0.4f);
 
                 // Copies share a SteamName; mark duplicates so the list is unambiguous.
-                int n2 = copies.TryGetValue(id, out var cnt) ? cnt : 1;
-                string label = n2 > 1 ? $"{p.SteamName} x{n2}" : p.SteamName;
+                int copyCount = copies.TryGetValue(id, out var count) ? count : 1;
+                string label = copyCount > 1 ? $"{p.SteamName} x{copyCount}" : p.SteamName;
                 if (GUILayout.Button($"{(picked ? "> " : "  ")}{label,-24}  {(strikes > 0 ? strikes + " strikes" : "clean"),-12}  {tags}", GUILayout.Height(26)))
                     _selected = picked ? 0UL : id;
 
@@ -663,8 +663,8 @@ namespace Fishwarden
                 BtnHot("REMOVE", () =>
                 {
                     // Strikes are read before removal, to pass along with it.
-                    int n = Logbook.Tally().TryGetValue(_selected, out var x) ? x : 0;
-                    Guard.RemoveNow(target.Owner, n, "removed by hand");
+                    int strikes = Logbook.Tally().TryGetValue(_selected, out var s) ? s : 0;
+                    Guard.RemoveNow(target.Owner, strikes, "removed by hand");
                     var name = target.SteamName;
                     // Cleared so the column does not keep pointing at someone who is gone.
                     _selected = 0;
@@ -685,10 +685,10 @@ namespace Fishwarden
 
             if (!Rollback.HasDamage(_selected))
             {
-                var dim = GUI.color;
+                var prev = GUI.color;
                 GUI.color = new Color(1, 1, 1, .35f);
                 GUILayout.Label("Nothing of theirs is in the world to undo.");
-                GUI.color = dim;
+                GUI.color = prev;
             }
 
             GUILayout.EndVertical();
@@ -723,12 +723,12 @@ namespace Fishwarden
             }
 
             int strikes = Logbook.Tally().TryGetValue(id, out var s) ? s : 0;
-            int n = Summary.AttemptCount(id);
+            int attempts = Summary.AttemptCount(id);
             int bad = Summary.ProvenCount(id);
             GUI.color = Theme.ForStrikes(strikes, Plugin.KickThreshold.Value);
             GUILayout.Label(strikes == 0
                 ? "No strikes - nothing against them"
-                : $"{strikes} strikes  ·  {n} attempt(s)  ·  {bad} proven");
+                : $"{strikes} strikes  ·  {attempts} attempt(s)  ·  {bad} proven");
             GUI.color = prev;
 
             var lines = Summary.LinesFor(id);
@@ -771,7 +771,7 @@ namespace Fishwarden
                 GUI.color = new Color(1, 1, 1, .45f);
                 // Lists at most three paths, then a count of the rest. For example, five shots
                 // give three paths and "...and 2 more".
-                foreach (var pth in shots.Take(3)) GUILayout.Label("  " + pth);
+                foreach (var path in shots.Take(3)) GUILayout.Label("  " + path);
                 if (shots.Count > 3) GUILayout.Label($"  ...and {shots.Count - 3} more");
             }
             GUI.color = prev;

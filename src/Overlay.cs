@@ -66,7 +66,7 @@ internal static class Overlay
             y += Row;
         }
 
-        L("Quavorio's Ultimate Fish Warden Admin Mod".ToUpperInvariant() + " 2.0.0  build " + Plugin.BuiltAt(), Head);
+        L("Quavorio's Ultimate Fish Warden Admin Mod".ToUpperInvariant() + " " + Plugin.PluginVersion + "  build " + Plugin.BuiltAt(), Head);
 
         if (!TackleCheck.Passed)
         {
@@ -84,8 +84,8 @@ internal static class Overlay
             L("   not checking: " + string.Join(", ", Rules.Disabled), Dim);
         if (!HostTools.FriendlyFire && Plugin.IsHosting)
             L("Friendly fire is OFF - players cannot hurt each other.", Dim);
-        var people = Safety.Status();
-        if (people != null) L(people, Safety.Tripped ? Bad : Warn);
+        var safety = Safety.Status();
+        if (safety != null) L(safety, Safety.Tripped ? Bad : Warn);
 
         // Guests return here, so the host-only lines below never show for them.
         if (!Plugin.IsHosting)
@@ -109,8 +109,8 @@ internal static class Overlay
               Color.Lerp(Urgent, Bad, _pulse));
         }
 
-        var inter = Extras.Status();
-        if (inter.Length > 0) L(inter, Warn);
+        var extras = Extras.Status();
+        if (extras.Length > 0) L(extras, Warn);
 
         var noisy = Cases.Noisy();
         if (noisy != null) L(noisy, Warn);
@@ -150,7 +150,7 @@ internal static class Overlay
         GUI.color = Head;
         GUI.Label(new Rect(x, Pad, HelpWidth, 22), "F4  -  open the console", _right);
         GUI.color = Dim;
-        GUI.Label(new Rect(x, Pad + 19, HelpWidth, 22), "F3 hides this", _right);
+        GUI.Label(new Rect(x, Pad + Row, HelpWidth, 22), "F3 hides this", _right);
         GUI.color = Color.white;
     }
 }

@@ -109,12 +109,12 @@ namespace Fishwarden
         // One style for a screen's title.
         public static void Header(string text)
         {
-            GUILayout.Space(6);
+            GUILayout.Space(Gap);
             // GUI.color tints everything drawn after it, so it is put back once the label is done.
-            var lastColor = GUI.color; GUI.color = Theme.Ink;
+            var lastColor = GUI.color; GUI.color = Ink;
             GUILayout.Label(text, new GUIStyle(GUI.skin.label)
             { fontSize = NativeLook.MenuSize, fontStyle = FontStyle.Bold,
-                normal = { textColor = Theme.Ink } });
+                normal = { textColor = Ink } });
             GUI.color = lastColor;
         }
 
@@ -132,12 +132,12 @@ namespace Fishwarden
 
         public static void Rule()
         {
-            GUILayout.Space(6);
+            GUILayout.Space(Gap);
             // A 1-pixel-high rect across the full width, filled by tinting the built-in white
             // texture.
             var r = GUILayoutUtility.GetRect(1, 1, GUILayout.ExpandWidth(true));
             var c = GUI.color; GUI.color = Divide; GUI.DrawTexture(r, Texture2D.whiteTexture); GUI.color = c;
-            GUILayout.Space(6);
+            GUILayout.Space(Gap);
         }
 
         public static void Line(string text, Color c, int size = 0)

@@ -15,8 +15,8 @@ namespace Fishwarden
             Theme.Header("YOUR TOOLS");
             GUILayout.BeginHorizontal();
             // Island travel moves the whole lobby, not only you.
-            if (GUILayout.Button("Previous island" + Plugin.KeyLabel("PrevIsland"), GUILayout.Height(30))) Do(() => HostTools.Next(true));
-            if (GUILayout.Button("Next island" + Plugin.KeyLabel("NextIsland"), GUILayout.Height(30))) Do(() => HostTools.Next(false));
+            if (GUILayout.Button("Previous island" + Plugin.KeyLabel("PrevIsland"), GUILayout.Height(Theme.RowH))) Do(() => HostTools.Next(true));
+            if (GUILayout.Button("Next island" + Plugin.KeyLabel("NextIsland"), GUILayout.Height(Theme.RowH))) Do(() => HostTools.Next(false));
             GUILayout.EndHorizontal();
             Theme.Line(HostTools.Where(), Theme.Faint);
 
