@@ -61,7 +61,7 @@ namespace Fishwarden
             if (_chum == null) return;
             // The item may already be gone, so errors are ignored and the reference is cleared
             // either way.
-            try { _chum.DestroyItem((byte)4, (byte)255); } catch { }
+            try { _chum.DestroyItem(4, 255); } catch { }
             _chum = null;
         }
 

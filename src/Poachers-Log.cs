@@ -341,7 +341,7 @@ namespace Fishwarden
                 {
                     // The host's own player is never judged.
                     if (p == null || p == Player.LocalPlayer) continue;
-                    var conn = ((FishNet.Object.NetworkBehaviour)p).Owner;
+                    var conn = p.Owner;
                     if (Sender.IsTrusted(conn)) continue;
                     try { Judge(p, Body.Of(p), conn); }
                     catch { /* one bad player never stops the sweep */ }
@@ -428,8 +428,8 @@ namespace Fishwarden
 
         public static void Forget(Player p)
         {
-            // The cast makes this Unity's null check, so a destroyed player also returns here.
-            if (p == (UnityEngine.Object)null) return;
+            // == on a Player is Unity's null check, so a destroyed player also returns here.
+            if (p == null) return;
             _tracks.Remove(p);
         }
 
