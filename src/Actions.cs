@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FishNet.Connection;
 using FishNet.Object;
 using UnityEngine;
 
@@ -24,7 +25,7 @@ namespace Fishwarden
             if (!Plugin.IsHosting) return "Only the host can do that.";
             if (keep == null) return "Nobody by that name.";
 
-            FishNet.Connection.NetworkConnection owner;
+            NetworkConnection owner;
             // Reading Owner can throw on a half-built player, so that read gets its own guard.
             try { owner = keep.Owner; } catch { return "Could not identify them."; }
 
@@ -73,7 +74,7 @@ namespace Fishwarden
         public static string PurgeAll()
         {
             if (!Plugin.IsHosting) return "Only the host can do that.";
-            var byOwner = new Dictionary<FishNet.Connection.NetworkConnection, List<Player>>();
+            var byOwner = new Dictionary<NetworkConnection, List<Player>>();
             try
             {
                 foreach (var p in PlayerManager.Players)
@@ -150,7 +151,7 @@ namespace Fishwarden
         /// Decide whether a voice frame is relayed. Returns false for frames from muted players,
         /// so they reach no other client. Now and then the muted player is told why, in chat.
         /// </summary>
-        public static bool VoiceFrame(FishNet.Connection.NetworkConnection conn)
+        public static bool VoiceFrame(NetworkConnection conn)
         {
             if (_muted.Count == 0) return true;
             // On a client every frame is relayed and nothing is announced.
@@ -182,7 +183,7 @@ namespace Fishwarden
         /// <summary>
         /// Decide whether a voice frame from this connection should be held back.
         /// </summary>
-        public static bool ShouldMute(FishNet.Connection.NetworkConnection conn)
+        public static bool ShouldMute(NetworkConnection conn)
         {
             // Same test as VoiceFrame, but without the hosting check and with no chat notice as a
             // side effect.

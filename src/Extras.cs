@@ -14,7 +14,7 @@ namespace Fishwarden
     {
         // The item we dropped, so TickChum can see who finally reached it.
         private static Item _chum;
-        private static UnityEngine.Vector3 _chumAt;
+        private static Vector3 _chumAt;
 
         public static bool ChumOut { get { return _chum != null; } }
 
@@ -159,7 +159,7 @@ namespace Fishwarden
         {
             if (p == null) return "Nobody by that name.";
             // Zero is already in the past, so the first hit lands on the next tick.
-            _cooler[p.SteamID] = 0f; // hit on the next tick
+            _cooler[p.SteamID] = 0f;
             return p.SteamName + " is in the cooler until you let them out.";
         }
 
@@ -248,7 +248,7 @@ namespace Fishwarden
                 return p.SteamName + " can hold things again.";
             }
             // Zero is already in the past, so the first drop comes on the next tick.
-            _butter[p.SteamID] = 0f; // drop next tick
+            _butter[p.SteamID] = 0f;
             return p.SteamName + " keeps dropping everything they pick up.";
         }
 
@@ -338,11 +338,11 @@ namespace Fishwarden
             if (_butter.Count > 0) bits.Add(string.Format("{0} butterfingered", _butter.Count));
             if (Troll.Count > 0) bits.Add(string.Format("{0} in troll mode", Troll.Count));
 
-            string asked = Actions.Status();
-            if (asked.Length > 0) bits.Add(asked);
+            string actions = Actions.Status();
+            if (actions.Length > 0) bits.Add(actions);
 
             // Empty when nothing is in force, so callers can leave the line out.
-            return bits.Count == 0 ? "" : string.Join(", ", bits.ToArray());
+            return bits.Count == 0 ? "" : string.Join(", ", bits);
         }
     }
 }

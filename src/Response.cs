@@ -96,9 +96,9 @@ namespace Fishwarden
         {
             // Only the lists for the chosen mode are non-null. Add and Drop ignore null, so a
             // troll toggle never touches BlockOff and the reverse.
-            var be = troll ? null : Plugin.BlockOff;
-            var de = troll ? Plugin.TrollOn : null;
-            var se = troll ? Plugin.TrollOff : null;
+            var blockOff = troll ? null : Plugin.BlockOff;
+            var trollOn = troll ? Plugin.TrollOn : null;
+            var trollOff = troll ? Plugin.TrollOff : null;
 
             if (troll)
             {
@@ -108,8 +108,8 @@ namespace Fishwarden
                 // Both troll lists are cleared first, so a rule is never left on both. Example: an
                 // Economy rule now answering turns off and goes on TrollOff. Toggled again, it
                 // matches the default and neither list holds it.
-                Drop(de, rule); Drop(se, rule);
-                if (on != DefaultTroll(FamilyOf(rule))) Add(on ? de : se, rule);
+                Drop(trollOn, rule); Drop(trollOff, rule);
+                if (on != DefaultTroll(FamilyOf(rule))) Add(on ? trollOn : trollOff, rule);
                 return on ? rule + " now answers back." : rule + " no longer answers back.";
             }
             else
@@ -117,7 +117,7 @@ namespace Fishwarden
                 // `on` is the current state. A refused rule goes onto BlockOff; an unrefused one
                 // is dropped from it, which restores the default of refusing.
                 bool on = Blocks(rule);
-                if (on) Add(be, rule); else Drop(be, rule);
+                if (on) Add(blockOff, rule); else Drop(blockOff, rule);
                 return !on
                     ? rule + " is refused again."
                     : rule + " is no longer refused - findings are recorded only.";

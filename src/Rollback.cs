@@ -68,9 +68,9 @@ internal static class Rollback
         if (!Plugin.IsHosting)
             return "Only the host can do that.";
 
-        var restored = _byOffender.Keys.ToList();
+        var keys = _byOffender.Keys.ToList();
         int items = 0, values = 0, revived = 0, failed = 0;
-        foreach (var key in restored)
+        foreach (var key in keys)
         {
             if (!_byOffender.TryGetValue(key, out var dmg)) continue;
 
@@ -92,10 +92,10 @@ internal static class Rollback
                     // A victim is brought back only while still dead and only if there is a
                     // DeadPlayer to revive from. Someone already revived or respawned is left
                     // alone.
-                    var dieing = victim.Dying != null ? victim.Dying.DeadPlayer : null;
-                    if (dieing != null && victim.Vitals != null && victim.Vitals.Health <= 0)
+                    var deadPlayer = victim.Dying != null ? victim.Dying.DeadPlayer : null;
+                    if (deadPlayer != null && victim.Vitals != null && victim.Vitals.Health <= 0)
                     {
-                        Server.Instance.ResurrectPlayer(victim, dieing);
+                        Server.Instance.ResurrectPlayer(victim, deadPlayer);
                         revived++;
                     }
                 }
@@ -203,10 +203,10 @@ internal static class Rollback
         {
             try
             {
-                var dieing = victim.Dying != null ? victim.Dying.DeadPlayer : null;
-                if (dieing != null && victim.Vitals != null && victim.Vitals.Health <= 0)
+                var deadPlayer = victim.Dying != null ? victim.Dying.DeadPlayer : null;
+                if (deadPlayer != null && victim.Vitals != null && victim.Vitals.Health <= 0)
                 {
-                    Server.Instance.ResurrectPlayer(victim, dieing);
+                    Server.Instance.ResurrectPlayer(victim, deadPlayer);
                     revived++;
                 }
             }

@@ -1,11 +1,11 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using FishNet.Connection;
 using HarmonyLib;
 using UnityEngine;
-using MethodInfo = System.Reflection.MethodInfo;
 
 namespace Fishwarden;
 
@@ -186,8 +186,8 @@ internal static class Sanity
     }
 
     // One report per connection per second at most.
-    private static readonly System.Collections.Generic.Dictionary<NetworkConnection, float> _saidAt
-        = new System.Collections.Generic.Dictionary<NetworkConnection, float>();
+    private static readonly Dictionary<NetworkConnection, float> _saidAt
+        = new Dictionary<NetworkConnection, float>();
 
     private static bool Sayable(NetworkConnection conn)
     {
@@ -354,7 +354,7 @@ internal static class Sanity
     }
 
     // A rate limit by SENDER, because the problem with a flood is the sender
-    private static readonly System.Collections.Generic.Dictionary<NetworkConnection, int> _rate = new();
+    private static readonly Dictionary<NetworkConnection, int> _rate = new();
 
     // bark once a second at most, or the log becomes the denial-of-service instead
     private static float _nextBark;
