@@ -28,7 +28,7 @@ namespace Fishwarden
                 // coordinates that are not a place at all.
                 if (!Body.Sane(__1))
                 {
-                    Bark($"[Anchor] refused a teleport to coordinates that are not a place - this crashes the game and has been dropped.");
+                    Bark("[Anchor] refused a teleport to coordinates that are not a place - this crashes the game and has been dropped.");
                     return false;
                 }
 
@@ -88,12 +88,12 @@ namespace Fishwarden
         {
             try
             {
-                byte isl = OnlineIslandManager.CurIsland;
+                byte island = OnlineIslandManager.CurIsland;
                 // _lastIsland starts at -1, which a byte never equals, so the first Tick always
                 // opens a grace period.
-                if (isl != _lastIsland)
+                if (island != _lastIsland)
                 {
-                    _lastIsland = isl;
+                    _lastIsland = island;
                     _islandGraceUntil = Time.realtimeSinceStartup + Plugin.IslandGraceSeconds.Value;
                 }
             }

@@ -9,7 +9,7 @@ namespace Fishwarden;
 /// </summary>
 internal static class PlayerListGuard
 {
-    static int _lastReported;
+    static int _totalDropped;
 
     /// <summary>Sweep entry point.</summary>
     internal static void Sweep()
@@ -26,10 +26,10 @@ internal static class PlayerListGuard
         if (dropped > 0)
         {
             // Running total across all sweeps, while dropped covers this sweep only.
-            _lastReported += dropped;
+            _totalDropped += dropped;
             Plugin.Log.LogWarning(
                 $"[PlayerListGuard] dropped {dropped} player entry/entries with a missing Transform " +
-                $"(these break boat buoyancy and NPC targeting).");
+                "(these break boat buoyancy and NPC targeting).");
         }
     }
 

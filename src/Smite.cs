@@ -16,15 +16,15 @@ namespace Fishwarden
         {
             try
             {
-                var target = Player.LocalPlayer;
-                if (target == null) return null;
-                var cam = target.CurCam;
+                var me = Player.LocalPlayer;
+                if (me == null) return null;
+                var cam = me.CurCam;
                 // The eye point is the camera when there is one. Otherwise it is the body position
                 // raised 1.5 units.
                 Vector3 look = cam != null
                     ? cam.transform.position
-                    : Body.Of(target) + Vector3.up * 1.5f;
-                Vector3 dir = cam != null ? cam.transform.forward : target.transform.forward;
+                    : Body.Of(me) + Vector3.up * 1.5f;
+                Vector3 dir = cam != null ? cam.transform.forward : me.transform.forward;
 
                 Player best = null;
                 // Starting from SmiteFov limits the search to that cone. Each match narrows the
@@ -33,7 +33,7 @@ namespace Fishwarden
 
                 foreach (var p in PlayerManager.Players)
                 {
-                    if (p == null || p == target) continue;
+                    if (p == null || p == me) continue;
                     // Dead players are skipped. If reading Dying throws, the player is still
                     // considered.
                     try { if (p.Dying != null && p.Dying.IsDead) continue; } catch { }
