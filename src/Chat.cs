@@ -48,7 +48,7 @@ namespace Fishwarden
         public static void Broadcast(string msg)
         {
             Plugin.Log.LogInfo("[Fishwarden] " + Strip(msg));
-            string txt = "<color=#FF7A63><b>[WARDEN]</b></color> " + msg;
+            string txt = "<color=" + Red + "><b>[WARDEN]</b></color> " + msg;
             try
             {
                 Player me = Player.LocalPlayer;

@@ -148,7 +148,7 @@ namespace Fishwarden
 
         static void Help()
         {
-            Say("Fishwarden 2.0.0");
+            Say("Fishwarden " + Plugin.PluginVersion);
             Say("  /level watch|block|strict|lockdown    /level status");
             Say("  /logbook  /report  /wall  /unban <n>");
             Say("  /crew <n>  /uncrew <n>  /pardon <n>  /gut <n|all>");
@@ -220,7 +220,7 @@ namespace Fishwarden
                 return;
             }
 
-            Say("Fishwarden 2.0.0 - " + Policy.Spell() + " - " + TackleCheck.Summary());
+            Say("Fishwarden " + Plugin.PluginVersion + " - " + Policy.Spell() + " - " + TackleCheck.Summary());
 
             if (!Plugin.IsHosting)
             {
@@ -307,7 +307,6 @@ namespace Fishwarden
             if (arg.Equals("all", StringComparison.OrdinalIgnoreCase))
             { Say(accept ? Cases.AcceptAll() : Cases.DismissAll()); return; }
 
-            // Tolerate "/accept #2" as well as "/accept 2".
             int n;
             // A leading '#' is removed before parsing, so "#2" and "2" both select case 2.
             if (!int.TryParse(arg.TrimStart('#'), out n)) { Say($"'{arg}' is not a case number. /cases lists them."); return; }
@@ -359,15 +358,15 @@ namespace Fishwarden
             int sp = words.LastIndexOf(' ');
             if (sp > 0)
             {
-                var head = words.Substring(sp + 1);
+                var last = words.Substring(sp + 1);
                 MuteLines.Reason parsed;
-                if (Enum.GetNames(typeof(MuteLines.Reason)).Contains(head, StringComparer.OrdinalIgnoreCase)
-                    && Enum.TryParse(head, true, out parsed))
+                if (Enum.GetNames(typeof(MuteLines.Reason)).Contains(last, StringComparer.OrdinalIgnoreCase)
+                    && Enum.TryParse(last, true, out parsed))
                 {
                     reason = parsed;
                     words = words.Substring(0, sp);
                 }
-                else if (head.Equals("politics", StringComparison.OrdinalIgnoreCase))
+                else if (last.Equals("politics", StringComparison.OrdinalIgnoreCase))
                 {
                     reason = MuteLines.Reason.Political;   // help says "politics", the reason says Political
                     words = words.Substring(0, sp);

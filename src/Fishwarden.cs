@@ -36,12 +36,12 @@ namespace Fishwarden
         public static void Draw()
         {
             if (GUILayout.Button(_open ? "Hide warden settings" : "Warden settings",
-                new GUILayoutOption[] { GUILayout.Height(26), GUILayout.Width(200) })) _open = !_open;
+                GUILayout.Height(26), GUILayout.Width(200))) _open = !_open;
             // Returns before BeginScrollView, so the Begin/End pair below is never left half-open.
             if (!_open) return;
 
             // The fixed 200px height keeps the panel a set size. The sections scroll inside it.
-            _scroll = GUILayout.BeginScrollView(_scroll, new GUILayoutOption[] { GUILayout.Height(200) });
+            _scroll = GUILayout.BeginScrollView(_scroll, GUILayout.Height(200));
 
             Enforcement();
             Theme.Rule();
@@ -61,7 +61,7 @@ namespace Fishwarden
             Theme.Header("ENFORCEMENT");
             // Each BeginHorizontal needs its EndHorizontal in the same method, or IMGUI's layout
             // groups go out of balance.
-            GUILayout.BeginHorizontal(new GUILayoutOption[0]);
+            GUILayout.BeginHorizontal();
             if (Toggle(Plugin.AutoKick.Value, Plugin.AutoKick.Value ? "Removes on its own" : "Asks me first", 170))
                 Plugin.AutoKick.Value = !Plugin.AutoKick.Value;
             if (Toggle(Plugin.Quiet.Value, Plugin.Quiet.Value ? "Quiet" : "Announces", 110))
@@ -78,11 +78,11 @@ namespace Fishwarden
         static void TrollTuning()
         {
             Theme.Header("TROLL");
-            GUILayout.BeginHorizontal(new GUILayoutOption[0]);
+            GUILayout.BeginHorizontal();
             var mode = AutoTroll.Mode;
             // Off is shown as "never". Other modes show their enum name.
             if (GUILayout.Button("Arms: " + (mode == AutoTroll.Trigger.Off ? "never" : mode.ToString()),
-                new GUILayoutOption[] { GUILayout.Width(190), GUILayout.Height(26) }))
+                GUILayout.Width(190), GUILayout.Height(26)))
             {
                 // Cycles Off through each Trigger in declaration order and wraps from ChosenRules
                 // back to Off, which relies on ChosenRules being the last value and the values
@@ -106,13 +106,13 @@ namespace Fishwarden
         static void Detection()
         {
             Theme.Header("HOW SUSPICIOUS TO BE");
-            GUILayout.BeginHorizontal(new GUILayoutOption[0]);
+            GUILayout.BeginHorizontal();
             if (Toggle(Plugin.WatchMovement.Value, "Movement", 110)) Plugin.WatchMovement.Value = !Plugin.WatchMovement.Value;
             if (Toggle(Plugin.WatchFiring.Value, "Shooting", 110))   Plugin.WatchFiring.Value = !Plugin.WatchFiring.Value;
             if (Toggle(Plugin.WatchReach.Value, "Distance", 110))    Plugin.WatchReach.Value = !Plugin.WatchReach.Value;
             if (Toggle(Plugin.WatchAim.Value, "Aim", 90))            Plugin.WatchAim.Value = !Plugin.WatchAim.Value;
             GUILayout.EndHorizontal();
-            GUILayout.BeginHorizontal(new GUILayoutOption[0]);
+            GUILayout.BeginHorizontal();
             if (Toggle(Plugin.PutFlyersDown.Value, "Put flyers down", 150)) Plugin.PutFlyersDown.Value = !Plugin.PutFlyersDown.Value;
             if (Toggle(Plugin.CheckNoclip.Value, "Walls", 90))               Plugin.CheckNoclip.Value = !Plugin.CheckNoclip.Value;
             if (Toggle(Plugin.BlockCrashPackets.Value, "Crash packets", 140)) Plugin.BlockCrashPackets.Value = !Plugin.BlockCrashPackets.Value;
@@ -127,7 +127,7 @@ namespace Fishwarden
         static void Records()
         {
             Theme.Header("RECORD KEEPING");
-            GUILayout.BeginHorizontal(new GUILayoutOption[0]);
+            GUILayout.BeginHorizontal();
             if (Toggle(Plugin.CaptureEvidence.Value, "Screenshots", 130)) Plugin.CaptureEvidence.Value = !Plugin.CaptureEvidence.Value;
             if (Toggle(Plugin.TraceUnguarded.Value,  "Log unknown traffic", 180)) Plugin.TraceUnguarded.Value = !Plugin.TraceUnguarded.Value;
             GUILayout.EndHorizontal();
@@ -147,7 +147,7 @@ namespace Fishwarden
             Color was = GUI.backgroundColor;
             GUI.backgroundColor = on ? new Color(0.30f, 0.62f, 0.82f) : new Color(1, 1, 1, 0.10f);
             bool clicked = GUILayout.Button((on ? "✓  " : "     ") + label,
-                new GUILayoutOption[] { GUILayout.Width(width), GUILayout.Height(26) });
+                GUILayout.Width(width), GUILayout.Height(26));
             // Restores the tint so controls drawn after this one don't inherit it.
             GUI.backgroundColor = was;
             return clicked;
@@ -159,12 +159,12 @@ namespace Fishwarden
         /// </summary>
         static void Slider(string label, ConfigEntry<float> cfg, float min, float max, string fmt)
         {
-            GUILayout.BeginHorizontal(new GUILayoutOption[0]);
+            GUILayout.BeginHorizontal();
             Theme.Line(label, Theme.Muted, 12);
             GUILayout.FlexibleSpace();
             Theme.Line(cfg.Value.ToString(fmt), Theme.Ink, 12);
             GUILayout.EndHorizontal();
-            float v = GUILayout.HorizontalSlider(cfg.Value, min, max, new GUILayoutOption[0]);
+            float v = GUILayout.HorizontalSlider(cfg.Value, min, max);
             // The small threshold skips writing when the slider hasn't moved. Every set on a
             // BepInEx ConfigEntry raises SettingChanged and can save the config file, and this
             // runs every GUI event.
@@ -177,14 +177,14 @@ namespace Fishwarden
         /// </summary>
         static void IntSlider(string label, ConfigEntry<int> cfg, int min, int max)
         {
-            GUILayout.BeginHorizontal(new GUILayoutOption[0]);
+            GUILayout.BeginHorizontal();
             Theme.Line(label, Theme.Muted, 12);
             GUILayout.FlexibleSpace();
             Theme.Line(cfg.Value.ToString(), Theme.Ink, 12);
             GUILayout.EndHorizontal();
             // The slider returns a float, so it is rounded to snap to whole numbers. A drag
             // landing on 10.6 stores 11.
-            int v = Mathf.RoundToInt(GUILayout.HorizontalSlider(cfg.Value, min, max, new GUILayoutOption[0]));
+            int v = Mathf.RoundToInt(GUILayout.HorizontalSlider(cfg.Value, min, max));
             // Written only on change, for the same reason as the float slider: avoiding a config
             // write on every GUI event.
             if (v != cfg.Value) cfg.Value = v;
@@ -568,7 +568,6 @@ namespace Fishwarden
                 // Other players' movement components pass through here too. Anything not owned by
                 // the local player is left alone.
                 if (me == null || me.Movement != __instance) return;
-                // Only the local player's own movement is steered.
                 if (_rigOwner != (object)__instance)
                 {
                     // The Traverse is rebuilt only when a different movement instance appears, so

@@ -75,7 +75,7 @@ internal static class Guard
         // Spoofing and reach are still checked.
         var target = __0 != null ? __0.SteamName : "(gone)";
         // With one-shot enabled on the server, big damage numbers are expected.
-        bool biased = OneShotOn();
+        bool oneShot = OneShotOn();
         // __5 is who dealt the damage. Check it is actually them.
         if (__5 != null && __5.Owner != conn)
         {
@@ -84,7 +84,7 @@ internal static class Guard
             // whether to block.
             Rollback.NoteKill(Sender.KeyOf(conn), __0);
         }
-        else if (!biased && Weapons.IsImpossible(__5, __1, Weapons.PlayerDamageScale(__0), out int limit, out string held))
+        else if (!oneShot && Weapons.IsImpossible(__5, __1, Weapons.PlayerDamageScale(__0), out int limit, out string held))
         {
             v = Verdict.Certain("damage-above-weapon", $"{__1} damage to {target} using {held}, which cannot exceed {limit} against a player");
             Rollback.NoteKill(Sender.KeyOf(conn), __0);
@@ -95,7 +95,7 @@ internal static class Guard
             Plugin.Log.LogWarning($"[Reach] {Sender.NameOf(conn)}: {Reach.Explain(__5, __0, conn)}");
             Rollback.NoteKill(Sender.KeyOf(conn), __0);
         }
-        else if (!biased && __1 > Plugin.MaxPlausibleDamage.Value)
+        else if (!oneShot && __1 > Plugin.MaxPlausibleDamage.Value)
         {
             v = Verdict.Certain("damage-impossible", $"{__1} damage to {target} (absolute ceiling {Plugin.MaxPlausibleDamage.Value})");
             Rollback.NoteKill(Sender.KeyOf(conn), __0);
@@ -153,13 +153,13 @@ internal static class Guard
         // The pending player is cleared before it is used, so a purchase never carries over to a
         // later BuyItem_Post, even if the body below throws. The key is only read when the player
         // is non-null.
-        var w = _pendingSpawn; var key = _pendingSpawnKey;
+        var buyer = _pendingSpawn; var key = _pendingSpawnKey;
         _pendingSpawn = null;
-        if (w == null) return;
+        if (buyer == null) return;
         try
         {
             // Whatever the buyer holds just after the purchase is taken to be the spawned item.
-            var held = w.Holding != null ? w.Holding.HeldItem : null;
+            var held = buyer.Holding != null ? buyer.Holding.HeldItem : null;
             if (held != null) Rollback.NoteSpawn(key, held);
         }
         catch { }
@@ -483,9 +483,9 @@ internal static class Guard
     public static bool ReloadWeapon_Pre(Weapon __0)
         => Guarded(conn => {
             Firing.Reloaded(conn);
-            var w = HolderOf(__0);
-            return w != null && !Owns(conn, w)
-                ? Verdict.Strong("reload-other", $"reloaded {NameOf(w)}'s weapon")
+            var holder = HolderOf(__0);
+            return holder != null && !Owns(conn, holder)
+                ? Verdict.Strong("reload-other", $"reloaded {NameOf(holder)}'s weapon")
                 : Verdict.Clean;
         }, "ReloadWeapon");
 
@@ -616,8 +616,8 @@ internal static class Guard
             // the rate limit.
             if (Extras.TryDetonate(__0)) return Verdict.Clean;
             Aim.NoteShot(conn);
-            var held = Firing.Shot(conn, __0);
-            return held.IsHostile ? held : Limit(conn, "projectile", Plugin.ProjectilesPerMinute.Value, "shots");
+            var fired = Firing.Shot(conn, __0);
+            return fired.IsHostile ? fired : Limit(conn, "projectile", Plugin.ProjectilesPerMinute.Value, "shots");
         }, "AddProjectile");
     // A volley is checked against the configured per-shot ceiling; a count just above it is
     // treated as a likely misconfiguration rather than an attack.
@@ -652,8 +652,8 @@ internal static class Guard
                 return Verdict.Certain("projectile-flood", $"{count} projectiles in a single shot (ceiling {Plugin.MaxProjectilesPerShot.Value})");
             }
             Aim.NoteShot(conn);
-            var held = Firing.Shot(conn, __0);
-            return held.IsHostile ? held : Limit(conn, "projectile", Plugin.ProjectilesPerMinute.Value, "shots");
+            var fired = Firing.Shot(conn, __0);
+            return fired.IsHostile ? fired : Limit(conn, "projectile", Plugin.ProjectilesPerMinute.Value, "shots");
         }, "AddProjectiles");
 
     public static bool ProjectileHitDynamic_Pre(NetworkConnection __0, uint __1) =>
@@ -690,7 +690,7 @@ internal static class Guard
     private static Verdict Limit(NetworkConnection conn, string what, int perMinute, string label)
     {
         // Any value of 0 or less switches the limit off.
-        if (perMinute <= 0) return Verdict.Clean;   // 0 switches the limit off
+        if (perMinute <= 0) return Verdict.Clean;
         var k = (conn?.ClientId ?? -1) + ":" + what;
         float now = Time.realtimeSinceStartup;
         if (!_buckets.TryGetValue(k, out var b)) { b = new Bucket { WindowStart = now }; _buckets[k] = b; }

@@ -307,7 +307,7 @@ namespace Fishwarden
                 Log.LogInfo("[Fishwarden] keeping a custom policy: " + Policy.Spell());
 
             Rules.Load();
-            Log.LogInfo("Tamsin's Ultimate Fish Warden Admin Mod v2.0.0 loading...");
+            Log.LogInfo(PluginName + " v" + PluginVersion + " loading...");
 
             // When the check fails, Awake ends here. No patches are applied, no drift report is
             // logged and no bans are loaded. Update still runs its ticks and hotkeys.
@@ -324,7 +324,7 @@ namespace Fishwarden
                 ReportConfigDrift();
                 ApplyPatches();
                 Bans.Load();
-                Log.LogInfo("Tamsin's Ultimate Fish Warden Admin Mod v2.0.0 armed. " + TackleCheck.Summary() + ". " + Policy.Explain(CurrentLevel));
+                Log.LogInfo(PluginName + " v" + PluginVersion + " armed. " + TackleCheck.Summary() + ". " + Policy.Explain(CurrentLevel));
                 Log.LogInfo("[Fishwarden] F4 opens the console. F1 readout, F2 cycles mode.");
                 Log.LogInfo("[Fishwarden] " + BuildStamp());
             } catch (Exception ex) {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using BepInEx;
+using FishNet.Connection;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -71,7 +72,7 @@ namespace Fishwarden
                 string stamp = DateTime.Now.ToString("yyyy-MM-dd_HHmmss", CultureInfo.InvariantCulture);
                 _file = Path.Combine(Folder, "poachers-log_" + stamp + ".txt");
                 File.WriteAllText(_file,
-                    "Fishwarden 2.0.0 - Poacher's Log" + Environment.NewLine +
+                    "Fishwarden " + Plugin.PluginVersion + " - Poacher's Log" + Environment.NewLine +
                     "Session opened " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + Environment.NewLine +
                     "Level at open: " + Policy.Spell() + Environment.NewLine +
                     new string('-', 72) + Environment.NewLine);
@@ -88,7 +89,7 @@ namespace Fishwarden
 
         // ---- the log itself -------------------------------------------------------------
 
-        public static Entry Record(FishNet.Connection.NetworkConnection conn, string rpc, Verdict v, bool blocked)
+        public static Entry Record(NetworkConnection conn, string rpc, Verdict v, bool blocked)
         {
             ulong key = Sender.KeyOf(conn);
             string who = Sender.NameOf(conn);
@@ -129,7 +130,7 @@ namespace Fishwarden
             catch { /* the file went away - the in-memory list still has it */ }
         }
 
-        public static int StrikesFor(FishNet.Connection.NetworkConnection conn)
+        public static int StrikesFor(NetworkConnection conn)
         {
             ulong key = Sender.KeyOf(conn);
             // A player with no findings, or one who has been pardoned, reads as 0.
@@ -189,7 +190,7 @@ namespace Fishwarden
         public static string Report()
         {
             var sb = new StringBuilder();
-            sb.AppendLine("Fishwarden 2.0.0 - session report");
+            sb.AppendLine("Fishwarden " + Plugin.PluginVersion + " - session report");
             sb.AppendLine("Generated " + DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
             sb.AppendLine();
             var tally = Tally();
@@ -350,7 +351,7 @@ namespace Fishwarden
             catch { /* player list mid-change */ }
         }
 
-        private static void Judge(Player p, Vector3 pos, FishNet.Connection.NetworkConnection conn)
+        private static void Judge(Player p, Vector3 pos, NetworkConnection conn)
         {
             Track t;
             if (!_tracks.TryGetValue(p, out t)) { t = new Track(); _tracks[p] = t; }
